@@ -1,0 +1,6 @@
+namespace AppTunnel.Service.Runtime.Interception;
+
+public sealed record TrafficInterceptionStartRequest(
+    IReadOnlyList<string> SelectedExecutablePaths,
+    int LocalSocksPort,
+    int TransparentProxyProcessId);

@@ -1,0 +1,5 @@
+namespace AppTunnel.Service;
+
+public sealed record AuthorizedClientContext(
+    string SidHash,
+    int SessionId);

@@ -1,0 +1,6 @@
+namespace AppTunnel.Service.Security;
+
+public interface IAuthorizedIdentityResolver
+{
+    AuthorizedWindowsIdentity Resolve();
+}

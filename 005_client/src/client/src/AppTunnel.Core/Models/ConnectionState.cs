@@ -1,0 +1,10 @@
+namespace AppTunnel.Core.Models;
+
+public enum ConnectionState
+{
+    Disconnected,
+    Connecting,
+    Connected,
+    Disconnecting,
+    Faulted
+}

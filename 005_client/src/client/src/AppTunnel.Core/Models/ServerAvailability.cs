@@ -1,0 +1,7 @@
+namespace AppTunnel.Core.Models;
+
+public enum ServerAvailability
+{
+    Enabled,
+    Maintenance,
+}

@@ -1,0 +1,9 @@
+namespace AppTunnel.Core.Validation;
+
+public enum ConnectRequestValidationError
+{
+    MissingServer,
+    InvalidServer,
+    NoSelectedApplications,
+    InvalidExecutablePath,
+}

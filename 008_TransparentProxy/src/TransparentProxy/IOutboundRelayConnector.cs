@@ -1,0 +1,24 @@
+using System.Net;
+
+namespace AppTunnel.TransparentProxy;
+
+/// <summary>
+/// A relay connection that may own more than the TCP socket needed to carry
+/// the target stream.
+/// </summary>
+internal interface IOutboundRelayConnection : IAsyncDisposable, IDisposable
+{
+    Stream Stream { get; }
+}
+
+/// <summary>
+/// Opens the relay endpoint to the final proxy target and applies the
+/// kernel redirect records returned by WFP.
+/// </summary>
+internal interface IOutboundRelayConnector
+{
+    Task<IOutboundRelayConnection> ConnectAsync(
+        IPEndPoint originalDestination,
+        byte[] redirectRecords,
+        CancellationToken cancellationToken);
+}
