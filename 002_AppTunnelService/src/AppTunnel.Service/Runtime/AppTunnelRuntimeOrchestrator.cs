@@ -146,7 +146,7 @@ public sealed class AppTunnelRuntimeOrchestrator : IAppTunnelRuntimeOrchestrator
                 parameters.GatewaySession?.GatewayHost,
                 parameters.GatewaySession?.GatewayPort ?? 7444,
                 config.GatewaySessionFilePath,
-                parameters.GatewaySession?.TransportSecurity ?? Locust.Gateway.Contracts.GatewayTransportSecurity.PlainTcpNoEncryption,
+                parameters.GatewaySession?.TransportSecurity ?? Locust.Gateway.Contracts.GatewayTransportSecurity.Plaintext,
                 parameters.GatewaySession?.TlsServerName,
                 TransparentProxyInboundKind.Socks5), cancellationToken).ConfigureAwait(false);
             EnsureRunning(_transparentProxy.IsRunning, RuntimeStage.TransparentProxy);
@@ -298,7 +298,7 @@ public sealed class AppTunnelRuntimeOrchestrator : IAppTunnelRuntimeOrchestrator
                     parameters.GatewaySession?.GatewayHost,
                     parameters.GatewaySession?.GatewayPort ?? 7444,
                     config.GatewaySessionFilePath,
-                    parameters.GatewaySession?.TransportSecurity ?? Locust.Gateway.Contracts.GatewayTransportSecurity.PlainTcpNoEncryption,
+                    parameters.GatewaySession?.TransportSecurity ?? Locust.Gateway.Contracts.GatewayTransportSecurity.Plaintext,
                     parameters.GatewaySession?.TlsServerName,
                     TransparentProxyInboundKind.WfpRedirect),
                 cancellationToken).ConfigureAwait(false);

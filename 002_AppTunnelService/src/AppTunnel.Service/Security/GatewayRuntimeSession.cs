@@ -17,7 +17,7 @@ public sealed class GatewayRuntimeSession : IDisposable
         int gatewayPort,
         DateTimeOffset expiresAtUtc,
         string gatewayToken,
-        GatewayTransportSecurity transportSecurity = GatewayTransportSecurity.None,
+        GatewayTransportSecurity transportSecurity = GatewayTransportSecurity.Plaintext,
         string? tlsServerName = null)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(backendSessionId);

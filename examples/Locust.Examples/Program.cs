@@ -1,0 +1,64 @@
+using AppTunnel.Core;
+using AppTunnel.Core.Models;
+using AppTunnel.Core.Servers;
+using AppTunnel.Core.Validation;
+using Locust.Gateway.Contracts;
+using Locust.Security.Contracts;
+
+// Device proof: a new P-256 key, its device id, a signed payload and its verification.
+using (var key = EcdsaP256.CreateKey())
+{
+    var publicKey = key.ExportSubjectPublicKeyInfo();
+    var deviceId = DeviceIdDerivation.DeriveDeviceId(publicKey);
+    var payload = DeviceSigningPayload.Build(deviceId, "us-live", SecureNonce.Create(), "1.0.0", DateTimeOffset.UtcNow);
+    var signature = EcdsaP256.SignHash(key, payload);
+    Console.WriteLine($"Device id: {deviceId} ({DeviceDisplayNames.FromDeviceId(deviceId)})");
+    Console.WriteLine($"Signature verifies: {EcdsaP256.Verify(publicKey, payload, signature)}");
+}
+
+// Gateway contracts: country ids and endpoint policy.
+foreach (var countryId in new[] { "us-live", "de-live", "es-live", "nl", "atlantis" })
+{
+    Console.WriteLine($"Country '{countryId}' -> {GatewayCountryIdMapper.ResolveGatewayCountryId(countryId) ?? "<unknown>"}");
+}
+
+var endpoint = GatewayEndpointPolicy.Create("gateway.example.net", 7444, GatewayTransportSecurity.Tls, null);
+GatewayEndpointPolicy.ValidateOrThrow(endpoint, productionEnvironment: true);
+Console.WriteLine($"Valid endpoint: {endpoint}");
+try
+{
+    GatewayEndpointPolicy.ValidateOrThrow("gateway.example.net", 7444, GatewayTransportSecurity.Plaintext, null, productionEnvironment: false);
+}
+catch (InvalidOperationException exception)
+{
+    Console.WriteLine($"Refused endpoint: {exception.Message}");
+}
+
+// AppTunnel.Core: request validation, channel selection, formatting, traffic snapshot.
+var executable = Path.Combine(Path.GetTempPath(), "Apps", "telegram.exe");
+var validation = ConnectRequestValidator.ValidateAndNormalize(new ConnectRequest
+{
+    Server = new ServerConnection { Id = "us-live", Host = "127.0.0.1", Port = 1080 },
+    SelectedApplications =
+    [
+        new SelectedApplication { ExecutablePath = executable, DisplayName = "Telegram" },
+        new SelectedApplication { ExecutablePath = executable.ToUpperInvariant(), DisplayName = "Telegram" },
+    ],
+});
+Console.WriteLine($"Connect request valid: {validation.IsValid}; applications after normalization: {validation.NormalizedRequest?.SelectedApplications.Count}");
+
+VpnServer[] catalog =
+[
+    new() { Id = "us-live", Name = "United States", Host = "us.example.net", Port = 1080, SortOrder = 1, Availability = ServerAvailability.Maintenance },
+    new() { Id = "us-backup", Name = "USA backup", Host = "us2.example.net", Port = 1080, SortOrder = 2 },
+    new() { Id = "es-live", Name = "Spain", Host = "es.example.net", Port = 1080, SortOrder = 3 },
+];
+var selected = ChannelCatalogPolicy.ResolveSelectedChannel(ChannelCatalogPolicy.LegacyDeLiveChannelId, catalog);
+Console.WriteLine($"Selected channel for saved 'de-live': {selected?.Id} ({selected?.CountryId})");
+
+Console.WriteLine($"Formatted: {ByteCountFormatter.Format(1_572_864)}, {ByteCountFormatter.FormatRussian(512)}, {SessionDurationFormatter.Format(TimeSpan.FromSeconds(3725))}");
+
+var snapshotPath = Path.Combine(Path.GetTempPath(), $"locust-example-{Environment.ProcessId}.bin");
+SessionTrafficSnapshot.Write(snapshotPath, bytesUploaded: 4096, bytesDownloaded: 65536);
+Console.WriteLine($"Snapshot read back: {SessionTrafficSnapshot.Read(snapshotPath)}");
+File.Delete(snapshotPath);
