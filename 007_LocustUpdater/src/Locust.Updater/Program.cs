@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.ServiceProcess;
 using System.Globalization;
+using System.Runtime.Versioning;
 using System.Text;
 using Locust.ClientUpdates;
 
@@ -10,6 +11,7 @@ internal static class Program
 {
     public const string DefaultServiceName = "AppTunnel Service";
 
+    [SupportedOSPlatform("windows")]
     private static int Main(string[] args)
     {
         UpdaterDiagnosticLog.Write(
@@ -179,7 +181,7 @@ internal static class Program
         {
             using var process = Process.GetProcessById(pid);
             if (!process.WaitForExit((int)timeout.TotalMilliseconds))
-                throw new TimeoutException("Приложение LOCUST не завершилось вовремя.");
+                throw new System.TimeoutException("Приложение LOCUST не завершилось вовремя.");
         }
         catch (ArgumentException)
         {
@@ -227,6 +229,7 @@ internal static class Program
         return compact.Length <= 160 ? compact : compact[..160];
     }
 
+    [SupportedOSPlatform("windows")]
     private static void StopService(string name, TimeSpan timeout)
     {
         UpdaterDiagnosticLog.Write("SERVICE_QUERY", $"name={name}");
@@ -290,6 +293,7 @@ internal static class Program
         }
     }
 
+    [SupportedOSPlatform("windows")]
     private static void StartService(string name, TimeSpan timeout)
     {
         using var controller = new ServiceController(name);

@@ -1,3 +1,4 @@
+using System.Runtime.Versioning;
 using System.Security.Principal;
 
 namespace Locust.Updater;
@@ -18,6 +19,9 @@ internal static class UpdaterElevation
 
     public static Result Inspect()
     {
+        if (!OperatingSystem.IsWindows())
+            return new Result(Environment.UserName, false, "unknown", "not_windows (no Windows token)");
+
         using var id = WindowsIdentity.GetCurrent();
         var principal = new WindowsPrincipal(id);
         var isAdmin = principal.IsInRole(WindowsBuiltInRole.Administrator);
@@ -38,6 +42,7 @@ internal static class UpdaterElevation
         return result.IsAdministrator;
     }
 
+    [SupportedOSPlatform("windows")]
     private static string ResolveIntegrityLabel(WindowsIdentity identity)
     {
         try
