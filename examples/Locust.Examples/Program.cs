@@ -2,6 +2,8 @@ using AppTunnel.Core;
 using AppTunnel.Core.Models;
 using AppTunnel.Core.Servers;
 using AppTunnel.Core.Validation;
+using AppTunnel.Infrastructure.Ipc;
+using AppTunnel.Infrastructure.Logging;
 using Locust.Gateway.Contracts;
 using Locust.Security.Contracts;
 
@@ -62,3 +64,19 @@ var snapshotPath = Path.Combine(Path.GetTempPath(), $"locust-example-{Environmen
 SessionTrafficSnapshot.Write(snapshotPath, bytesUploaded: 4096, bytesDownloaded: 65536);
 Console.WriteLine($"Snapshot read back: {SessionTrafficSnapshot.Read(snapshotPath)}");
 File.Delete(snapshotPath);
+
+// AppTunnel.Infrastructure: a log line with its secret redacted, a control-channel round trip.
+var logDirectory = Directory.CreateTempSubdirectory("locust-example-logs-").FullName;
+var logger = new FileAppLogger(logDirectory);
+logger.SetSecrets("s3cr3t");
+logger.Info("Upstream token s3cr3t accepted; password=hunter2");
+Console.WriteLine($"Log line: {File.ReadAllText(Directory.GetFiles(logDirectory).Single()).Trim()}");
+Directory.Delete(logDirectory, recursive: true);
+
+using (var pipe = new MemoryStream())
+{
+    var request = new IpcRequestEnvelope { ProtocolVersion = 1, RequestId = Guid.NewGuid(), Operation = IpcOperation.GetStatus, RuntimeStatusRequest = new RuntimeStatusRequest() };
+    await LengthPrefixedJsonChannel.WriteAsync(pipe, request);
+    pipe.Position = 0;
+    Console.WriteLine($"Channel round trip ({pipe.Length} bytes): {await LengthPrefixedJsonChannel.ReadAsync<IpcRequestEnvelope>(pipe)}");
+}

@@ -148,21 +148,21 @@ public sealed class AppTunnelServiceClient : IAppTunnelServiceClient
             if (response.ProtocolVersion != 1)
             {
                 throw new AppTunnelServiceClientException(
-                    ServiceErrorCode.ProtocolUnavailable,
+                    ServiceErrorCode.ServiceUnavailable,
                     ProtocolErrorCode.VersionMismatch);
             }
 
             if (response.ProtocolErrorCode is ProtocolErrorCode.Unauthorized)
             {
                 throw new AppTunnelServiceClientException(
-                    ServiceErrorCode.BackendForbidden,
+                    ServiceErrorCode.Unauthorized,
                     ProtocolErrorCode.Unauthorized);
             }
 
             if (response.RequestId != request.RequestId)
             {
                 throw new AppTunnelServiceClientException(
-                    ServiceErrorCode.ProtocolUnavailable,
+                    ServiceErrorCode.ServiceUnavailable,
                     ProtocolErrorCode.MalformedRequest);
             }
 
@@ -173,23 +173,23 @@ public sealed class AppTunnelServiceClient : IAppTunnelServiceClient
         catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
         {
             throw new AppTunnelServiceClientException(
-                ServiceErrorCode.ProtocolUnavailable,
+                ServiceErrorCode.ServiceUnavailable,
                 ProtocolErrorCode.RequestTimeout);
         }
         catch (IpcProtocolException exception)
         {
             throw new AppTunnelServiceClientException(
-                ServiceErrorCode.ProtocolUnavailable,
+                ServiceErrorCode.ServiceUnavailable,
                 exception.ErrorCode);
         }
         catch (IOException)
         {
-            throw new AppTunnelServiceClientException(ServiceErrorCode.ProtocolUnavailable);
+            throw new AppTunnelServiceClientException(ServiceErrorCode.ServiceUnavailable);
         }
         catch (UnauthorizedAccessException)
         {
             throw new AppTunnelServiceClientException(
-                ServiceErrorCode.BackendForbidden,
+                ServiceErrorCode.Unauthorized,
                 ProtocolErrorCode.Unauthorized);
         }
     }
@@ -230,8 +230,8 @@ public sealed class AppTunnelServiceClient : IAppTunnelServiceClient
 
         throw new AppTunnelServiceClientException(
             response.ProtocolErrorCode == ProtocolErrorCode.Unauthorized
-                ? ServiceErrorCode.BackendForbidden
-                : ServiceErrorCode.None,
+                ? ServiceErrorCode.Unauthorized
+                : ServiceErrorCode.InternalError,
             response.ProtocolErrorCode);
     }
 
