@@ -2,6 +2,7 @@ using AppTunnel.Core;
 using AppTunnel.Core.Models;
 using AppTunnel.Core.Servers;
 using AppTunnel.Core.Validation;
+using AppTunnel.WfpControl;
 using Locust.Gateway.Contracts;
 using Locust.Security.Contracts;
 
@@ -62,3 +63,18 @@ var snapshotPath = Path.Combine(Path.GetTempPath(), $"locust-example-{Environmen
 SessionTrafficSnapshot.Write(snapshotPath, bytesUploaded: 4096, bytesDownloaded: 65536);
 Console.WriteLine($"Snapshot read back: {SessionTrafficSnapshot.Read(snapshotPath)}");
 File.Delete(snapshotPath);
+
+// AppTunnel.WfpControl (Windows only): the APP_ID of an executable (first argument, default: this example)
+// and a dynamic WFP session that is opened and disposed; elsewhere the error it gets is printed.
+try
+{
+    Console.WriteLine($"WFP APP_ID: {WfpApplicationIdResolver.Resolve(args.Length > 0 ? args[0] : Environment.ProcessPath!)}");
+    using (DynamicWfpSession.Open())
+    {
+        Console.WriteLine("Dynamic WFP session opened; disposing it removes everything it added.");
+    }
+}
+catch (Exception exception) when (exception is WfpException or DllNotFoundException or EntryPointNotFoundException or FileNotFoundException)
+{
+    Console.WriteLine($"WFP not available: {(exception is WfpException wfp ? $"{wfp.Operation} status 0x{wfp.Status:X8}" : exception.GetType().Name)}");
+}

@@ -258,7 +258,7 @@ namespace AppTunnel.WfpControl
                 Description = allocations.String(description)
             };
 
-        private static string ReadAppId(IntPtr appIdPointer)
+        internal static string ReadAppId(IntPtr appIdPointer)
         {
             var blob = Marshal.PtrToStructure<WfpNative.FwpByteBlob>(appIdPointer);
             if (blob.Size == 0 || blob.Data == IntPtr.Zero)
