@@ -4,6 +4,7 @@ using AppTunnel.Core.Servers;
 using AppTunnel.Core.Validation;
 using AppTunnel.Infrastructure.Ipc;
 using AppTunnel.Infrastructure.Logging;
+using AppTunnel.WfpControl;
 using Locust.Gateway.Contracts;
 using Locust.Security.Contracts;
 
@@ -79,4 +80,19 @@ using (var pipe = new MemoryStream())
     await LengthPrefixedJsonChannel.WriteAsync(pipe, request);
     pipe.Position = 0;
     Console.WriteLine($"Channel round trip ({pipe.Length} bytes): {await LengthPrefixedJsonChannel.ReadAsync<IpcRequestEnvelope>(pipe)}");
+}
+
+// AppTunnel.WfpControl (Windows only): the APP_ID of an executable (first argument, default: this example)
+// and a dynamic WFP session that is opened and disposed; elsewhere the error it gets is printed.
+try
+{
+    Console.WriteLine($"WFP APP_ID: {WfpApplicationIdResolver.Resolve(args.Length > 0 ? args[0] : Environment.ProcessPath!)}");
+    using (DynamicWfpSession.Open())
+    {
+        Console.WriteLine("Dynamic WFP session opened; disposing it removes everything it added.");
+    }
+}
+catch (Exception exception) when (exception is WfpException or DllNotFoundException or EntryPointNotFoundException or FileNotFoundException)
+{
+    Console.WriteLine($"WFP not available: {(exception is WfpException wfp ? $"{wfp.Operation} status 0x{wfp.Status:X8}" : exception.GetType().Name)}");
 }
