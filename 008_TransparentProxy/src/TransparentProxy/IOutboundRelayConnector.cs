@@ -21,4 +21,11 @@ internal interface IOutboundRelayConnector
         IPEndPoint originalDestination,
         byte[] redirectRecords,
         CancellationToken cancellationToken);
+
+    /// <summary>Opens the relay endpoint to a target named by host (SOCKS5 DOMAIN inbound).</summary>
+    Task<IOutboundRelayConnection> ConnectToHostAsync(
+        string destinationHost,
+        int destinationPort,
+        byte[] redirectRecords,
+        CancellationToken cancellationToken);
 }

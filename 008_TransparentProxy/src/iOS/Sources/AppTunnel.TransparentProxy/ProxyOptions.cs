@@ -54,7 +54,7 @@ internal sealed record ProxyOptions(
         var inboundModeText = values.GetValueOrDefault("inbound-mode") ?? "wfp";
         var inboundMode = string.Equals(inboundModeText, "socks5", StringComparison.OrdinalIgnoreCase)
                           || string.Equals(inboundModeText, "socks", StringComparison.OrdinalIgnoreCase)
-            ? TransparentProxyInboundMode.Socks5Listener
+            ? TransparentProxyInboundMode.Socks5
             : TransparentProxyInboundMode.WfpRedirect;
 
         if (relayMode == TransparentProxyRelayMode.LocustGateway)
