@@ -2,6 +2,7 @@ using System.Runtime.ExceptionServices;
 using AppTunnel.Service.Runtime.Interception;
 using AppTunnel.Infrastructure.Logging;
 using AppTunnel.Service.Security;
+using AppTunnel.TransparentProxy;
 using Microsoft.Extensions.Logging;
 
 namespace AppTunnel.Service.Runtime;
@@ -148,7 +149,7 @@ public sealed class AppTunnelRuntimeOrchestrator : IAppTunnelRuntimeOrchestrator
                 config.GatewaySessionFilePath,
                 parameters.GatewaySession?.TransportSecurity ?? Locust.Gateway.Contracts.GatewayTransportSecurity.Plaintext,
                 parameters.GatewaySession?.TlsServerName,
-                TransparentProxyInboundKind.Socks5), cancellationToken).ConfigureAwait(false);
+                TransparentProxyInboundMode.Socks5), cancellationToken).ConfigureAwait(false);
             EnsureRunning(_transparentProxy.IsRunning, RuntimeStage.TransparentProxy);
             ConnectAttemptLog.Write("LOCAL_GATEWAY_FRONTEND_READY", $"Port={TransparentProxyPort}");
 
@@ -175,16 +176,16 @@ public sealed class AppTunnelRuntimeOrchestrator : IAppTunnelRuntimeOrchestrator
             config = null;
             interception = null;
             _health = new RuntimeHealthStatus(
-                IsConnected: false,
+                DriverRunning: false,
                 MihomoRunning: mihomoStarted && _mihomo.IsRunning,
                 TransparentProxyRunning: true,
-                FilterCount: _active.FilterCount,
-                CurrentApplicationPath: executablePaths[0],
-                CurrentApplicationId: fileNames[0],
-                DriverStarted: false,
-                ProxyConfigured: false,
-                WfpFiltersApplied: false,
-                SelectedApplicationPaths: executablePaths,
+                CommittedFilterCount: _active.FilterCount,
+                SelectedExecutablePath: executablePaths[0],
+                SelectedApplicationId: fileNames[0],
+                TunEnabled: false,
+                RouteConfigurationChanged: false,
+                DnsConfigurationChanged: false,
+                SelectedExecutablePaths: executablePaths,
                 SelectedApplicationIds: fileNames);
         }
         catch (Exception connectFailure)
@@ -300,7 +301,7 @@ public sealed class AppTunnelRuntimeOrchestrator : IAppTunnelRuntimeOrchestrator
                     config.GatewaySessionFilePath,
                     parameters.GatewaySession?.TransportSecurity ?? Locust.Gateway.Contracts.GatewayTransportSecurity.Plaintext,
                     parameters.GatewaySession?.TlsServerName,
-                    TransparentProxyInboundKind.WfpRedirect),
+                    TransparentProxyInboundMode.WfpRedirect),
                 cancellationToken).ConfigureAwait(false);
             EnsureRunning(_transparentProxy.IsRunning, RuntimeStage.TransparentProxy);
             _logger.LogInformation("RUNTIME_READY; Component=TransparentProxy.");
@@ -370,16 +371,16 @@ public sealed class AppTunnelRuntimeOrchestrator : IAppTunnelRuntimeOrchestrator
             config = null;
             wfpSession = null;
             _health = new RuntimeHealthStatus(
-                IsConnected: true,
+                DriverRunning: true,
                 MihomoRunning: mihomoStarted && _mihomo.IsRunning,
                 TransparentProxyRunning: true,
-                FilterCount: filters.Count,
-                CurrentApplicationPath: firstApplicationPath,
-                CurrentApplicationId: applicationIds[0],
-                DriverStarted: false,
-                ProxyConfigured: false,
-                WfpFiltersApplied: false,
-                SelectedApplicationPaths: executablePaths,
+                CommittedFilterCount: filters.Count,
+                SelectedExecutablePath: firstApplicationPath,
+                SelectedApplicationId: applicationIds[0],
+                TunEnabled: false,
+                RouteConfigurationChanged: false,
+                DnsConfigurationChanged: false,
+                SelectedExecutablePaths: executablePaths,
                 SelectedApplicationIds: applicationIds);
         }
         catch (Exception connectFailure)
@@ -479,7 +480,7 @@ public sealed class AppTunnelRuntimeOrchestrator : IAppTunnelRuntimeOrchestrator
             return true;
         }
 
-        TryCleanup(_wfp.CleanupStaleObjects, ref firstError);
+        TryCleanup(() => _wfp.CleanupStaleObjects(), ref firstError);
         return TryVerifyNoFilters(ref firstError);
     }
 

@@ -1,3 +1,5 @@
+using AppTunnel.TransparentProxy;
+
 namespace AppTunnel.Service.Runtime;
 
 public sealed class WindowsTransparentProxyRuntime : ITransparentProxyRuntime, IDisposable
@@ -32,7 +34,7 @@ public sealed class WindowsTransparentProxyRuntime : ITransparentProxyRuntime, I
             null,
             default(Locust.Gateway.Contracts.GatewayTransportSecurity),
             null,
-            TransparentProxyInboundKind.WfpRedirect), cancellationToken).ConfigureAwait(false);
+            TransparentProxyInboundMode.WfpRedirect), cancellationToken).ConfigureAwait(false);
     }
 
     public async Task StartAsync(string selectedExecutablePath, TransparentProxyStartOptions startOptions, CancellationToken cancellationToken)
@@ -102,7 +104,7 @@ public sealed class WindowsTransparentProxyRuntime : ITransparentProxyRuntime, I
                 "--selected", Path.GetFileName(selectedExecutablePath),
                 "--telemetry-file", Core.Models.SessionTrafficSnapshot.ResolveDefaultPath()
             };
-            if (startOptions.InboundMode == TransparentProxyInboundKind.Socks5)
+            if (startOptions.InboundMode == TransparentProxyInboundMode.Socks5)
             {
                 gatewayArgs.Add("--inbound-mode");
                 gatewayArgs.Add("socks5");
@@ -124,7 +126,7 @@ public sealed class WindowsTransparentProxyRuntime : ITransparentProxyRuntime, I
             "--selected", Path.GetFileName(selectedExecutablePath),
             "--telemetry-file", Core.Models.SessionTrafficSnapshot.ResolveDefaultPath()
         };
-        if (startOptions.InboundMode == TransparentProxyInboundKind.Socks5)
+        if (startOptions.InboundMode == TransparentProxyInboundMode.Socks5)
         {
             args.Add("--inbound-mode");
             args.Add("socks5");

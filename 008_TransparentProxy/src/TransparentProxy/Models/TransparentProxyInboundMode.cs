@@ -3,7 +3,7 @@ namespace AppTunnel.TransparentProxy;
 /// <summary>
 /// Determines how application traffic enters an isolation listener.
 /// </summary>
-internal enum TransparentProxyInboundMode
+public enum TransparentProxyInboundMode
 {
     /// <summary>Use the WFP connection-redirect path.</summary>
     WfpRedirect,

@@ -1,4 +1,5 @@
 using AppTunnel.Service.Security;
+using AppTunnel.TransparentProxy;
 using Locust.Gateway.Contracts;
 
 namespace AppTunnel.Service.Runtime;
@@ -13,4 +14,4 @@ public sealed record TransparentProxyStartOptions(
     string? GatewaySessionFilePath = null,
     GatewayTransportSecurity GatewayTransportSecurity = default,
     string? GatewayTlsServerName = null,
-    TransparentProxyInboundKind InboundMode = TransparentProxyInboundKind.WfpRedirect);
+    TransparentProxyInboundMode InboundMode = TransparentProxyInboundMode.WfpRedirect);

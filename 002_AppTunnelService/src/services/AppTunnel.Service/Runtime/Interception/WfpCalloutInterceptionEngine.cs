@@ -1,5 +1,4 @@
 using AppTunnel.Core;
-using AppTunnel.Core.Lifecycle;
 using AppTunnel.Infrastructure;
 using AppTunnel.Infrastructure.Logging;
 using Microsoft.Extensions.Logging;

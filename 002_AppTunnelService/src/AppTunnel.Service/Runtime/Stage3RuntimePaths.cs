@@ -1,0 +1,21 @@
+namespace AppTunnel.Service.Runtime;
+
+/// <summary>
+/// Bundled runtime executables, installed beside AppTunnel.Service.exe.
+/// </summary>
+public sealed class Stage3RuntimePaths
+{
+    public Stage3RuntimePaths()
+    {
+        var serviceDirectory = AppContext.BaseDirectory;
+        MihomoExecutable = Path.Combine(serviceDirectory, "mihomo.exe");
+        TransparentProxyExecutable = Path.Combine(serviceDirectory, "AppTunnel.TransparentProxy.exe");
+        ProxyBridgeCliExecutable = Path.Combine(serviceDirectory, "ProxyBridge_CLI.exe");
+    }
+
+    public string MihomoExecutable { get; }
+
+    public string TransparentProxyExecutable { get; }
+
+    public string ProxyBridgeCliExecutable { get; }
+}
