@@ -171,13 +171,13 @@ public sealed class ServiceConnectionCoordinator : IServiceConnectionManager
                 "CONNECT_VALIDATE_REQUEST",
                 null,
                 GetStatus().State.ToString(),
-                $"ErrorCode={ServiceErrorCode.ValidationFailure}");
+                $"ErrorCode={ServiceErrorCode.InvalidRequest}");
             _logger.LogWarning(
                 "Runtime stage failed; Stage={Stage}; SourceMethod={SourceMethod}; ExceptionType=ValidationFailure; ErrorCode={ErrorCode}; SanitizedError=Connect request validation failed.",
                 RuntimeDiagnosticStage.CONNECT_VALIDATE_REQUEST,
                 "ServiceConnectionCoordinator.ConnectAsync",
-                ServiceErrorCode.ValidationFailure);
-            return ServiceOperationResult.Failure(GetStatus(), ServiceErrorCode.ValidationFailure);
+                ServiceErrorCode.InvalidRequest);
+            return ServiceOperationResult.Failure(GetStatus(), ServiceErrorCode.InvalidRequest);
         }
 
         var normalized = validation.NormalizedRequest!;
@@ -188,8 +188,8 @@ public sealed class ServiceConnectionCoordinator : IServiceConnectionManager
                 "Runtime stage failed; Stage={Stage}; SourceMethod={SourceMethod}; ExceptionType=ValidationFailure; ErrorCode={ErrorCode}; SanitizedError=At least one selected application is required.",
                 RuntimeDiagnosticStage.CONNECT_VALIDATE_REQUEST,
                 "ServiceConnectionCoordinator.ConnectAsync",
-                ServiceErrorCode.ValidationFailure);
-            return ServiceOperationResult.Failure(GetStatus(), ServiceErrorCode.ValidationFailure);
+                ServiceErrorCode.InvalidRequest);
+            return ServiceOperationResult.Failure(GetStatus(), ServiceErrorCode.InvalidRequest);
         }
 
         _logger.LogInformation(
@@ -308,7 +308,7 @@ public sealed class ServiceConnectionCoordinator : IServiceConnectionManager
                     runtimeParameters = new RuntimeConnectParameters(
                         runtimeSessionId,
                         Server: effectiveServer,
-                        ApplicationPaths: applicationPaths,
+                        SelectedExecutablePaths: applicationPaths,
                         RelayMode: OutboundRelayMode.DirectSocks,
                         GatewaySession: null);
                 }
@@ -370,7 +370,7 @@ public sealed class ServiceConnectionCoordinator : IServiceConnectionManager
                             probeKind);
                         await ReleaseActiveProxySessionAsync(runtimeSessionId, proxySession, CancellationToken.None).ConfigureAwait(false);
                         await EnsureRuntimeDisconnectedAsync().ConfigureAwait(false);
-                        return SetConnectionFault(runtimeSessionId, ServiceErrorCode.ChannelUnhealthy);
+                        return SetConnectionFault(runtimeSessionId, ServiceErrorCode.ChannelUnavailable);
                     }
                 }
         }
@@ -425,7 +425,7 @@ public sealed class ServiceConnectionCoordinator : IServiceConnectionManager
                 $"0x{ex.HResult:X8}");
             if (ex is LocustVpnAcquireException directVpn && directVpn.IsSubscriptionDenial)
             {
-                return SetConnectionFault(runtimeSessionId, ServiceErrorCode.EntitlementUnavailable);
+                return SetConnectionFault(runtimeSessionId, ServiceErrorCode.SubscriptionRequired);
             }
 
             if (ex is LocustVpnAcquireException directDeviceLimit && directDeviceLimit.IsDeviceLimitReached)
@@ -444,7 +444,7 @@ public sealed class ServiceConnectionCoordinator : IServiceConnectionManager
             {
                 if (vpnEx.IsSubscriptionDenial)
                 {
-                    return SetConnectionFault(runtimeSessionId, ServiceErrorCode.EntitlementUnavailable);
+                    return SetConnectionFault(runtimeSessionId, ServiceErrorCode.SubscriptionRequired);
                 }
 
                 if (vpnEx.IsDeviceLimitReached)
@@ -457,12 +457,12 @@ public sealed class ServiceConnectionCoordinator : IServiceConnectionManager
                     return SetConnectionFault(runtimeSessionId, ServiceErrorCode.VpnActiveDeviceLimitReached);
                 }
 
-                return SetConnectionFault(runtimeSessionId, ServiceErrorCode.AccessDenied);
+                return SetConnectionFault(runtimeSessionId, ServiceErrorCode.Unauthorized);
             }
 
             if (ex is LocustVpnAcquireException)
             {
-                return SetConnectionFault(runtimeSessionId, ServiceErrorCode.AccessDenied);
+                return SetConnectionFault(runtimeSessionId, ServiceErrorCode.Unauthorized);
             }
 
             if (IsBackendUnavailable(ex))
@@ -588,7 +588,7 @@ public sealed class ServiceConnectionCoordinator : IServiceConnectionManager
 
             if (!IsOwner(client) || (request.SessionId.HasValue && request.SessionId != _owner!.RuntimeSessionId))
             {
-                return ServiceOperationResult.Failure(SnapshotStatus(), ServiceErrorCode.AccessDenied);
+                return ServiceOperationResult.Failure(SnapshotStatus(), ServiceErrorCode.Unauthorized);
             }
 
             previousStatus = CopyStored(_status);
@@ -624,11 +624,11 @@ public sealed class ServiceConnectionCoordinator : IServiceConnectionManager
                     State = ConnectionState.Faulted,
                     SessionId = previousStatus.SessionId,
                     SelectedApplicationCount = previousStatus.SelectedApplicationCount,
-                    Error = ServiceError.FromCode(ServiceErrorCode.CleanupFailure)
+                    Error = ServiceError.FromCode(ServiceErrorCode.DisconnectionFailed)
                 };
             }
 
-            return ServiceOperationResult.Failure(GetStatus(), ServiceErrorCode.CleanupFailure);
+            return ServiceOperationResult.Failure(GetStatus(), ServiceErrorCode.DisconnectionFailed);
         }
 
         await ReleaseActiveProxySessionAsync(previousStatus.SessionId, ownedOnly: true, CancellationToken.None).ConfigureAwait(false);
@@ -664,7 +664,7 @@ public sealed class ServiceConnectionCoordinator : IServiceConnectionManager
                 State = ConnectionState.Faulted,
                 SessionId = _status.SessionId,
                 SelectedApplicationCount = _status.SelectedApplicationCount,
-                Error = ServiceError.FromCode(ServiceErrorCode.RuntimeFailure)
+                Error = ServiceError.FromCode(ServiceErrorCode.ConnectionFailed)
             };
         }
 
@@ -698,7 +698,7 @@ public sealed class ServiceConnectionCoordinator : IServiceConnectionManager
             && _owner.ClientSessionId == client.SessionId;
     }
 
-    private ServiceOperationResult SetConnectionFault(Guid sessionId, ServiceErrorCode errorCode = ServiceErrorCode.RuntimeFailure)
+    private ServiceOperationResult SetConnectionFault(Guid sessionId, ServiceErrorCode errorCode = ServiceErrorCode.ConnectionFailed)
     {
         lock (_sync)
         {
@@ -989,7 +989,7 @@ public sealed class ServiceConnectionCoordinator : IServiceConnectionManager
                             ? ServiceErrorCode.DeviceLimitReached
                             : vpnEx.IsVpnActiveDeviceLimitReached
                                 ? ServiceErrorCode.VpnActiveDeviceLimitReached
-                                : ServiceErrorCode.EntitlementUnavailable;
+                                : ServiceErrorCode.SubscriptionRequired;
                         SetConnectionFault(sessionId, code);
                         ResetIfOwned(sessionId);
                         return;
@@ -1005,7 +1005,7 @@ public sealed class ServiceConnectionCoordinator : IServiceConnectionManager
                     {
                         await ReleaseActiveProxySessionAsync(sessionId, ownedOnly: true, CancellationToken.None).ConfigureAwait(false);
                         await EnsureRuntimeDisconnectedAsync().ConfigureAwait(false);
-                        SetConnectionFault(sessionId, ServiceErrorCode.EntitlementUnavailable);
+                        SetConnectionFault(sessionId, ServiceErrorCode.SubscriptionRequired);
                         ResetIfOwned(sessionId);
                         return;
                     }
@@ -1077,7 +1077,7 @@ public sealed class ServiceConnectionCoordinator : IServiceConnectionManager
                             $"SessionId={sessionId:N}; Failures={failures}");
                         await ReleaseActiveProxySessionAsync(sessionId, ownedOnly: true, CancellationToken.None).ConfigureAwait(false);
                         await EnsureRuntimeDisconnectedAsync().ConfigureAwait(false);
-                        SetConnectionFault(sessionId, ServiceErrorCode.ChannelUnhealthy);
+                        SetConnectionFault(sessionId, ServiceErrorCode.ChannelUnavailable);
                         ResetIfOwned(sessionId);
                         return;
                     }

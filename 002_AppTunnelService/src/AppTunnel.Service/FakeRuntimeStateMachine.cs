@@ -57,7 +57,7 @@ public sealed class FakeRuntimeStateMachine : IServiceConnectionManager
                     client.SidHash);
                 return ServiceOperationResult.Failure(
                     SnapshotStatus(),
-                    ServiceErrorCode.InvalidStateTransition);
+                    ServiceErrorCode.InvalidState);
             }
 
             _session = new SanitizedSessionMetadata(
@@ -69,13 +69,13 @@ public sealed class FakeRuntimeStateMachine : IServiceConnectionManager
 
             _status = new RuntimeStatus
             {
-                State = ConnectionState.Validating,
+                State = ConnectionState.Connecting,
                 SessionId = sessionId,
                 SelectedApplicationCount = _session.SelectedApplicationCount
             };
         }
 
-        LogTransition(ConnectionState.Disconnected, ConnectionState.Validating);
+        LogTransition(ConnectionState.Disconnected, ConnectionState.Connecting);
 
         try
         {
@@ -85,7 +85,7 @@ public sealed class FakeRuntimeStateMachine : IServiceConnectionManager
         {
             lock (_sync)
             {
-                if (_status.State == ConnectionState.Validating && _status.SessionId == sessionId)
+                if (_status.State == ConnectionState.Connecting && _status.SessionId == sessionId)
                 {
                     _status = RuntimeStatus.DisconnectedStatus();
                     _session = null;
@@ -93,17 +93,17 @@ public sealed class FakeRuntimeStateMachine : IServiceConnectionManager
                 }
             }
 
-            LogTransition(ConnectionState.Validating, ConnectionState.Disconnected);
+            LogTransition(ConnectionState.Connecting, ConnectionState.Disconnected);
             throw;
         }
 
         lock (_sync)
         {
-            if (_status.State != ConnectionState.Validating || _status.SessionId != sessionId)
+            if (_status.State != ConnectionState.Connecting || _status.SessionId != sessionId)
             {
                 return ServiceOperationResult.Failure(
                     SnapshotStatus(),
-                    ServiceErrorCode.InvalidStateTransition);
+                    ServiceErrorCode.InvalidState);
             }
 
             var connectedAt = DateTimeOffset.UtcNow;
@@ -118,7 +118,7 @@ public sealed class FakeRuntimeStateMachine : IServiceConnectionManager
             };
         }
 
-        LogTransition(ConnectionState.Validating, ConnectionState.Connected);
+        LogTransition(ConnectionState.Connecting, ConnectionState.Connected);
         return ServiceOperationResult.Success(GetStatus());
     }
 
@@ -136,11 +136,11 @@ public sealed class FakeRuntimeStateMachine : IServiceConnectionManager
                 return ServiceOperationResult.Success(SnapshotStatus());
             }
 
-            if (_status.State is ConnectionState.Validating or ConnectionState.Disconnecting)
+            if (_status.State is ConnectionState.Connecting or ConnectionState.Disconnecting)
             {
                 return ServiceOperationResult.Failure(
                     SnapshotStatus(),
-                    ServiceErrorCode.InvalidStateTransition);
+                    ServiceErrorCode.InvalidState);
             }
 
             if (!IsSessionOwner(client) ||
@@ -148,7 +148,7 @@ public sealed class FakeRuntimeStateMachine : IServiceConnectionManager
             {
                 return ServiceOperationResult.Failure(
                     SnapshotStatus(),
-                    ServiceErrorCode.BackendFault);
+                    ServiceErrorCode.Unauthorized);
             }
 
             previousStatus = CopyStored(_status);

@@ -1,5 +1,6 @@
 using AppTunnel.Service.Security.Api;
 using AppTunnel.Service.Security.Identity;
+using Locust.Security.Contracts;
 using Microsoft.Extensions.Logging;
 
 namespace AppTunnel.Service.Security;
@@ -161,7 +162,7 @@ public sealed class LocustApiProxySessionProvider : IProxySessionProvider
                 proxySession,
                 _options.MaxAcceptedSessionLifetime,
                 requireGatewayAuthorization: expectGateway,
-                requireRemoteSocksAbsence: _options.ProviderMode == ProxySessionProviderMode.Production);
+                productionEnvironment: _options.ProviderMode == ProxySessionProviderMode.Production);
 
             if (!proxySession.HasGatewayAuthorization)
             {

@@ -1,5 +1,6 @@
 using AppTunnel.Service.Security.Api;
 using AppTunnel.Service.Security.Identity;
+using Locust.Gateway.Contracts;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 
