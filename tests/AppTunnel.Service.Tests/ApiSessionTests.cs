@@ -2,6 +2,8 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using AppTunnel.Core.Configuration;
+using AppTunnel.Core.Models;
+using AppTunnel.Service.Runtime;
 using AppTunnel.Service.Security;
 using AppTunnel.Service.Security.Api;
 using AppTunnel.Service.Security.Identity;
@@ -12,7 +14,7 @@ namespace AppTunnel.Service.Tests;
 
 public sealed class ApiSessionTests : IDisposable
 {
-    private readonly string _root = Path.Combine(Path.GetTempPath(), "apptunnel-api-" + Guid.NewGuid().ToString("N"));
+    private readonly string _root = Directory.CreateTempSubdirectory("apptunnel-api-").FullName;
 
     [Fact]
     public async Task GatewaySessionIsAcquiredWithAVerifiableDeviceSignature()
@@ -60,31 +62,37 @@ public sealed class ApiSessionTests : IDisposable
     }
 
     [Theory]
-    [InlineData(HttpStatusCode.PaymentRequired, "SUBSCRIPTION_REQUIRED")]
-    [InlineData(HttpStatusCode.Conflict, "DEVICE_LIMIT_REACHED")]
-    [InlineData(HttpStatusCode.Unauthorized, "AUTH_SESSION_INVALID")]
-    public async Task BackendRefusalsKeepTheirCode(HttpStatusCode status, string error)
+    [InlineData("SUBSCRIPTION_REQUIRED", ServiceErrorCode.SubscriptionRequired)]
+    [InlineData("DEVICE_LIMIT_REACHED", ServiceErrorCode.DeviceLimitReached)]
+    [InlineData("AUTH_SESSION_INVALID", ServiceErrorCode.Unauthorized)]
+    [InlineData(null, ServiceErrorCode.BackendUnavailable)]
+    public async Task BackendRefusalsFaultTheConnectWithTheirServiceError(string? backendError, ServiceErrorCode expected)
     {
-        var provider = CreateProvider(_ => Task.FromResult(new HttpResponseMessage(status)
-        {
-            Content = JsonContent.Create(new { error }),
-        }));
+        var provider = CreateProvider(_ => backendError is null
+            ? throw new HttpRequestException("connection refused")
+            : Task.FromResult(new HttpResponseMessage(HttpStatusCode.Forbidden)
+            {
+                Content = JsonContent.Create(new { error = backendError }),
+            }));
+        var coordinator = new ServiceConnectionCoordinator(
+            new UnreachedRuntime(),
+            provider,
+            NullLogger<ServiceConnectionCoordinator>.Instance,
+            Path.Combine(_root, "session-traffic.bin"));
 
-        var refusal = await Assert.ThrowsAsync<LocustVpnAcquireException>(
-            () => provider.AcquireSessionAsync("us-live", "account-token"));
+        var result = await coordinator.ConnectAsync(
+            new ConnectRequest
+            {
+                Server = new ServerConnection { Id = "us-live", Host = string.Empty },
+                SelectedApplications = [new SelectedApplication { ExecutablePath = "/apps/game.exe" }],
+                AccountSessionToken = "account-token",
+            },
+            new AuthorizedClientContext("owner-hash", 1),
+            CancellationToken.None);
 
-        Assert.Equal(error, refusal.BackendErrorCode);
-    }
-
-    [Fact]
-    public async Task UnreachableBackendKeepsTheTransportFault()
-    {
-        var provider = CreateProvider(_ => throw new HttpRequestException("connection refused"));
-
-        var failure = await Assert.ThrowsAsync<InvalidOperationException>(
-            () => provider.AcquireSessionAsync("us-live", "account-token"));
-
-        Assert.IsType<HttpRequestException>(failure.InnerException?.InnerException);
+        Assert.False(result.Succeeded);
+        Assert.Equal(expected, result.Error?.Code);
+        Assert.Equal(ConnectionState.Faulted, result.Status.State);
     }
 
     public void Dispose()
@@ -111,6 +119,19 @@ public sealed class ApiSessionTests : IDisposable
             new EcdsaDeviceIdentityProvider(new FileDeviceIdentityStore(_root), new TaggingKeyProtector()),
             options,
             NullLogger<LocustApiProxySessionProvider>.Instance);
+    }
+
+    /// <summary>The Windows-bound runtime is not reached when the backend refuses the session.</summary>
+    private sealed class UnreachedRuntime : IAppTunnelRuntimeOrchestrator
+    {
+        public event EventHandler<RuntimeComponentExitedEventArgs>? Faulted { add { } remove { } }
+
+        public Task ConnectAsync(RuntimeConnectParameters parameters, CancellationToken cancellationToken) =>
+            throw new InvalidOperationException("The runtime must not start without a session.");
+
+        public Task DisconnectAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+
+        public Task RecoverStartupAsync(CancellationToken cancellationToken) => Task.CompletedTask;
     }
 
     private sealed class InTestBackend(Func<HttpRequestMessage, Task<HttpResponseMessage>> answer) : HttpMessageHandler
