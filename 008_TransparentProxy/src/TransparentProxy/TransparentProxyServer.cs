@@ -114,7 +114,7 @@ internal sealed class TransparentProxyServer : IDisposable
         {
             await using var outbound = _options.InboundMode == TransparentProxyInboundMode.Socks5
                 ? await ConnectSocks5TargetAsync(clientStream, cancellationToken)
-                : await ConnectWfpRedirectTargetAsync(client, cancellationToken);
+                : await ConnectWfpRedirectTargetAsync(client, clientStream, cancellationToken);
             if (outbound is not null)
                 await RelayAsync(clientStream, outbound.Stream, cancellationToken);
         }
@@ -163,6 +163,7 @@ internal sealed class TransparentProxyServer : IDisposable
 
     private async Task<IOutboundRelayConnection?> ConnectWfpRedirectTargetAsync(
         Socket client,
+        Stream clientStream,
         CancellationToken cancellationToken)
     {
         byte[] redirectRecords;
@@ -177,6 +178,11 @@ internal sealed class TransparentProxyServer : IDisposable
             Console.Error.WriteLine(
                 "WFP_REDIRECT_QUERY_FAIL; WFP redirect inbound needs Windows (Ws2_32); use --inbound-mode socks5 here.");
             return null;
+        }
+        catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidDataException)
+        {
+            // Not redirected by the callout (the service's channel probe): answered as the SOCKS5 front end.
+            return await ConnectSocks5TargetAsync(clientStream, cancellationToken);
         }
 
         return await _connector.ConnectAsync(originalDestination, redirectRecords, cancellationToken);

@@ -1,5 +1,6 @@
 using AppTunnel.Core.Models;
 using AppTunnel.Infrastructure.Logging;
+using AppTunnel.Infrastructure.Servers;
 using AppTunnel.Service.Runtime;
 using AppTunnel.Service.Runtime.Interception;
 using AppTunnel.Service.Security;
@@ -10,11 +11,13 @@ using Microsoft.Extensions.Logging.Abstractions;
 namespace AppTunnel.Service.Tests;
 
 /// <summary>
-/// The connect/disconnect job of AppTunnelRuntimeOrchestrator with the real SecureRuntimeConfigStore;
-/// the Windows-bound runtimes (processes, driver, WFP, WMI) are in-test doubles that record their calls.
+/// The connect/disconnect job through ServiceConnectionCoordinator, DevLocalProxySessionProvider (a temp
+/// servers file), AppTunnelRuntimeOrchestrator and the real SecureRuntimeConfigStore; the Windows-bound
+/// runtimes (processes, driver, WFP, WMI) are in-test doubles that record their calls.
 /// </summary>
-public sealed class RuntimeOrchestratorTests : IDisposable
+public sealed class ConnectJobTests : IDisposable
 {
+    private static readonly AuthorizedClientContext Owner = new("owner-hash", 1);
     private readonly string _directory = Directory.CreateTempSubdirectory("apptunnel-runtime-").FullName;
     private readonly List<string> _calls = [];
     private readonly FakeMihomo _mihomo;
@@ -22,15 +25,17 @@ public sealed class RuntimeOrchestratorTests : IDisposable
     private readonly FakeDriver _driver;
     private readonly FakeWfp _wfp;
     private readonly string _runtimeRoot;
+    private readonly string _telemetryPath;
     private readonly string[] _apps;
 
-    public RuntimeOrchestratorTests()
+    public ConnectJobTests()
     {
         _mihomo = new FakeMihomo(_calls);
         _proxy = new FakeProxy(_calls);
         _driver = new FakeDriver(_calls);
         _wfp = new FakeWfp(_calls);
         _runtimeRoot = Path.Combine(_directory, "runtime");
+        _telemetryPath = Path.Combine(_directory, "session-traffic.bin");
         _apps = new[] { "a.exe", "b.exe" }.Select(name => Path.Combine(_directory, name)).ToArray();
         foreach (var app in _apps) File.WriteAllText(app, "app");
     }
@@ -38,44 +43,52 @@ public sealed class RuntimeOrchestratorTests : IDisposable
     public void Dispose() => Directory.Delete(_directory, recursive: true);
 
     [Fact]
-    public async Task WfpConnectStartsEachComponentInOrderAndDisconnectRemovesFiltersBeforeTheRelay()
+    public async Task OwnerConnectsToTheCatalogServerReadsItsTrafficAndAloneDisconnects()
     {
-        var orchestrator = Create(TrafficInterceptionEngineKind.WfpCallout);
-        await orchestrator.ConnectAsync(new RuntimeConnectParameters(Guid.NewGuid(), Server(), _apps), CancellationToken.None);
+        var coordinator = CreateCoordinator();
+        var connected = await coordinator.ConnectAsync(Request(), Owner, CancellationToken.None);
 
+        Assert.True(connected.Succeeded);
+        Assert.Equal((ConnectionState.Connected, "de-1", 2), (connected.Status.State, connected.Status.ActiveServerId, connected.Status.SelectedApplicationCount));
         Assert.Equal(["wfp.cleanup", "mihomo.start", "proxy.start WfpRedirect", "driver.start", "driver.configure 4242:57892", "wfp.open 2"], _calls);
         var config = File.ReadAllText(Assert.Single(Directory.GetFiles(_runtimeRoot, "*.yaml", SearchOption.AllDirectories)));
         Assert.Contains("server: \"upstream.test\"", config);
         Assert.Contains("password: \"secret\"", config);
-        Assert.True(orchestrator.Health.DriverRunning);
-        Assert.Equal(8, orchestrator.Health.CommittedFilterCount);
-        Assert.Equal(_apps.Select(app => app.ToLowerInvariant()), orchestrator.Health.SelectedApplicationIds!);
+
+        SessionTrafficSnapshot.Write(_telemetryPath, 1500, 64000);
+        var status = coordinator.GetStatus();
+        Assert.Equal((connected.Status.SessionId, 1500L, 64000L), (status.SessionId, status.BytesUploaded, status.BytesDownloaded));
+
+        var stranger = await coordinator.DisconnectAsync(new DisconnectRequest(), new AuthorizedClientContext("other-hash", 1), CancellationToken.None);
+        Assert.Equal((ServiceErrorCode.Unauthorized, ConnectionState.Connected), (stranger.Error?.Code, stranger.Status.State));
+        Assert.True(_proxy.IsRunning && _mihomo.IsRunning);
 
         _calls.Clear();
-        await orchestrator.DisconnectAsync(CancellationToken.None);
+        var disconnected = await coordinator.DisconnectAsync(new DisconnectRequest { SessionId = status.SessionId }, Owner, CancellationToken.None);
 
+        Assert.True(disconnected.Succeeded);
+        Assert.Equal(ConnectionState.Disconnected, disconnected.Status.State);
         Assert.Equal(["wfp.close", "proxy.stop", "mihomo.stop", "driver.stop"], _calls);
         Assert.Empty(Directory.GetDirectories(_runtimeRoot));
-        Assert.Same(RuntimeHealthStatus.Stopped, orchestrator.Health);
+        Assert.Equal(SessionTrafficSnapshot.Zero, SessionTrafficSnapshot.Read(_telemetryPath));
     }
 
     [Fact]
-    public async Task ComponentFailureRollsBackWhatWasStartedAndAllowsTheNextConnect()
+    public async Task ComponentFailureFaultsTheConnectLeavesNothingRunningAndTheNextConnectRecovers()
     {
-        var orchestrator = Create(TrafficInterceptionEngineKind.WfpCallout);
+        var coordinator = CreateCoordinator();
         _driver.FailStart = true;
 
-        var error = await Assert.ThrowsAsync<RuntimeStageException>(() =>
-            orchestrator.ConnectAsync(new RuntimeConnectParameters(Guid.NewGuid(), Server(), _apps), CancellationToken.None));
+        var failed = await coordinator.ConnectAsync(Request(), Owner, CancellationToken.None);
 
-        Assert.Equal(RuntimeDiagnosticStage.CONNECT_START_DRIVER, error.Stage);
-        Assert.Contains("WFP callout driver", error.SanitizedError);
-        Assert.False(_mihomo.IsRunning || _proxy.IsRunning);
+        Assert.False(failed.Succeeded);
+        Assert.Equal((ConnectionState.Faulted, ServiceErrorCode.ConnectionFailed), (failed.Status.State, failed.Error?.Code));
+        Assert.False(_mihomo.IsRunning || _proxy.IsRunning || _driver.IsRunning);
         Assert.Empty(Directory.GetDirectories(_runtimeRoot));
-        Assert.Same(RuntimeHealthStatus.Stopped, orchestrator.Health);
 
         _driver.FailStart = false;
-        await orchestrator.ConnectAsync(new RuntimeConnectParameters(Guid.NewGuid(), Server(), _apps), CancellationToken.None);
+        var connected = await coordinator.ConnectAsync(Request(), Owner, CancellationToken.None);
+        Assert.Equal(ConnectionState.Connected, connected.Status.State);
         Assert.True(_driver.IsRunning);
     }
 
@@ -137,6 +150,23 @@ public sealed class RuntimeOrchestratorTests : IDisposable
             engine, kind,
             new FakeNetwork(), NullLogger<AppTunnelRuntimeOrchestrator>.Instance);
     }
+
+    private ServiceConnectionCoordinator CreateCoordinator()
+    {
+        var servers = Path.Combine(_directory, "servers.local.json");
+        File.WriteAllText(servers, """[{"id":"de-1","name":"Germany","host":"upstream.test","port":1080,"username":"user","password":"secret"}]""");
+        return new ServiceConnectionCoordinator(
+            Create(TrafficInterceptionEngineKind.WfpCallout),
+            new DevLocalProxySessionProvider(new JsonServerCatalog(servers)),
+            NullLogger<ServiceConnectionCoordinator>.Instance,
+            _telemetryPath);
+    }
+
+    private ConnectRequest Request() => new()
+    {
+        Server = new ServerConnection { Id = "de-1", Host = string.Empty },
+        SelectedApplications = [.. _apps.Select(app => new SelectedApplication { ExecutablePath = app })],
+    };
 
     private static ServerConnection Server() => new()
     {
