@@ -1,3 +1,4 @@
+using System.Runtime.Versioning;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Text.Json;
@@ -107,19 +108,7 @@ public sealed class SecureRuntimeConfigStore : IRuntimeConfigStore
 
         if (OperatingSystem.IsWindows())
         {
-            var security = new DirectorySecurity();
-            security.SetAccessRuleProtection(isProtected: true, preserveInheritance: false);
-            foreach (var sid in new[] { WellKnownSidType.LocalSystemSid, WellKnownSidType.BuiltinAdministratorsSid })
-            {
-                security.AddAccessRule(new FileSystemAccessRule(
-                    new SecurityIdentifier(sid, null),
-                    FileSystemRights.FullControl,
-                    InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
-                    PropagationFlags.None,
-                    AccessControlType.Allow));
-            }
-
-            new DirectoryInfo(directory).Create(security);
+            new DirectoryInfo(directory).Create(CreateSystemAndAdministratorsOnlySecurity());
         }
         else
         {
@@ -127,5 +116,24 @@ public sealed class SecureRuntimeConfigStore : IRuntimeConfigStore
         }
 
         return directory;
+    }
+
+    /// <summary>Protected ACL: full control for SYSTEM and Administrators only, inherited by the contents.</summary>
+    [SupportedOSPlatform("windows")]
+    internal static DirectorySecurity CreateSystemAndAdministratorsOnlySecurity()
+    {
+        var security = new DirectorySecurity();
+        security.SetAccessRuleProtection(isProtected: true, preserveInheritance: false);
+        foreach (var sid in new[] { WellKnownSidType.LocalSystemSid, WellKnownSidType.BuiltinAdministratorsSid })
+        {
+            security.AddAccessRule(new FileSystemAccessRule(
+                new SecurityIdentifier(sid, null),
+                FileSystemRights.FullControl,
+                InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
+                PropagationFlags.None,
+                AccessControlType.Allow));
+        }
+
+        return security;
     }
 }

@@ -1,6 +1,5 @@
-using System.Security.AccessControl;
-using System.Security.Principal;
 using System.Text.Json;
+using AppTunnel.Service.Runtime;
 
 namespace AppTunnel.Service.Security.Identity;
 
@@ -92,19 +91,7 @@ public sealed class FileDeviceIdentityStore : IDeviceIdentityStore
             return;
         }
 
-        var security = new DirectorySecurity();
-        security.SetAccessRuleProtection(isProtected: true, preserveInheritance: false);
-        foreach (var sid in new[] { WellKnownSidType.LocalSystemSid, WellKnownSidType.BuiltinAdministratorsSid })
-        {
-            security.AddAccessRule(new FileSystemAccessRule(
-                new SecurityIdentifier(sid, null),
-                FileSystemRights.FullControl,
-                InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
-                PropagationFlags.None,
-                AccessControlType.Allow));
-        }
-
-        directory.SetAccessControl(security);
+        directory.SetAccessControl(SecureRuntimeConfigStore.CreateSystemAndAdministratorsOnlySecurity());
     }
 
     private static async Task WriteReplacingAsync(string path, byte[] content, CancellationToken cancellationToken)
