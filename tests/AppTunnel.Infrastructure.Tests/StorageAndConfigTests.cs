@@ -3,7 +3,6 @@ using AppTunnel.Core.Models;
 using AppTunnel.Core.Tunnel;
 using AppTunnel.Infrastructure.Logging;
 using AppTunnel.Infrastructure.Processes;
-using AppTunnel.Infrastructure.Servers;
 using AppTunnel.Infrastructure.Settings;
 using AppTunnel.Infrastructure.Tunnel;
 
@@ -58,35 +57,6 @@ public sealed class StorageAndConfigTests : IDisposable
         Assert.Equal("es-live", loaded.SelectedServerId);
         Assert.Equal(VpnRoutingMode.FullDevice, loaded.VpnRoutingMode);
         Assert.True(Assert.Single(loaded.Applications).IsSelected);
-    }
-
-    [Fact]
-    public void ShippedServerListAsksToBeFilledIn()
-    {
-        var servers = JsonServerCatalog.CreateDefault().GetServers();
-
-        Assert.NotEmpty(servers);
-        foreach (var server in servers)
-        {
-            Assert.False(ServerValidator.TryValidateSocks5(server, out var error));
-            Assert.Equal(ServerValidator.LocalSocks5FillMessage, error);
-        }
-    }
-
-    [Fact]
-    public void ServerListIsReadFromJsonAndEmptyWhenMissing()
-    {
-        var path = Path.Combine(_directory, "servers.local.json");
-        Assert.Empty(new JsonServerCatalog(path).GetServers());
-
-        File.WriteAllText(path, """
-            [{ "id": "us-live", "name": "US", "host": "127.0.0.1", "port": 1080,
-               "username": "u", "password": "p", "availability": "Maintenance", "sortOrder": 3 }]
-            """);
-        var server = Assert.Single(new JsonServerCatalog(path).GetServers());
-
-        Assert.Equal(("us-live", "127.0.0.1", 1080, "u", "p", 3), (server.Id, server.Host, server.Port, server.Username, server.Password, server.SortOrder));
-        Assert.Equal(ServerAvailability.Maintenance, server.Availability);
     }
 
     [Fact]

@@ -30,8 +30,8 @@ public sealed class RuntimeProcessTests : IDisposable
         await child.WaitForReadyOutputAsync(TimeSpan.FromSeconds(10), CancellationToken.None);
 
         Assert.True(child.IsRunning);
-        Assert.Contains(_logger.Lines, line => line.Contains("upstream user:<redacted>@host"));
-        await WaitUntilAsync(() => _logger.Lines.Any(line => line.Contains("auth <redacted>")));
+        Assert.Contains(_logger.Lines, line => line.Contains("upstream user:***@host"));
+        await WaitUntilAsync(() => _logger.Lines.Any(line => line.Contains("auth ***")));
         Assert.DoesNotContain(_logger.Lines, line => line.Contains("s3cret-pass"));
 
         await child.StopAsync(CancellationToken.None);

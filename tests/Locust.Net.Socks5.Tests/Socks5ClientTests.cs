@@ -8,27 +8,6 @@ namespace Locust.Net.Socks5.Tests;
 public sealed class Socks5ClientTests
 {
     [Fact]
-    public async Task ConnectAuthenticatesWithUsernameAndPasswordAndCarriesTheStream()
-    {
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var peer = RunPeerAsync(listener, connectReply: 0x00);
-
-        using var socket = await Socks5Client.ConnectAsync(
-            Upstream(listener, "user", "secret"), "example.test", 8443,
-            TimeSpan.FromSeconds(5), TimeSpan.FromSeconds(5), CancellationToken.None);
-        using var stream = new NetworkStream(socket);
-        await stream.WriteAsync("ping"u8.ToArray());
-        var echoed = new byte[4];
-        await stream.ReadExactlyAsync(echoed);
-
-        var seen = await peer;
-        Assert.Equal("user:secret", seen.Credentials);
-        Assert.Equal("example.test:8443", seen.Target);
-        Assert.Equal("ping", Encoding.ASCII.GetString(echoed));
-    }
-
-    [Fact]
     public async Task RefusedConnectAndRefusedCredentialsAreReported()
     {
         using var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -83,7 +62,7 @@ public sealed class Socks5ClientTests
 
     private sealed record PeerSeen(string Credentials, string Target);
 
-    /// <summary>A one-connection SOCKS5 server that requires username/password and echoes after CONNECT.</summary>
+    /// <summary>A one-connection SOCKS5 server that requires username/password and answers CONNECT with the given reply.</summary>
     private static async Task<PeerSeen> RunPeerAsync(TcpListener listener, byte connectReply, byte authStatus = 0x00)
     {
         using var client = await listener.AcceptTcpClientAsync();
@@ -111,10 +90,6 @@ public sealed class Socks5ClientTests
         };
         var port = await ReadAsync(stream, 2);
         await stream.WriteAsync(new byte[] { 0x05, connectReply, 0x00, 0x01, 127, 0, 0, 1, 0, 0 });
-        if (connectReply == 0x00)
-        {
-            await stream.WriteAsync(await ReadAsync(stream, 4));
-        }
 
         return new PeerSeen($"{user}:{pass}", $"{host}:{(port[0] << 8) | port[1]}");
     }

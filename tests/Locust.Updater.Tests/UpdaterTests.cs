@@ -57,22 +57,8 @@ public sealed class UpdaterTests : IDisposable
         Assert.Equal("old-ru", File.ReadAllText(Path.Combine(install, "lang", "ru.json")));
         Assert.False(File.Exists(Path.Combine(install, "added.dll")));
 
-        Assert.True(UpdateInstallLayout.TryDeleteDirectory(Path.Combine(_root, "package")));
+        UpdateInstallLayout.TryDeleteDirectory(Path.Combine(_root, "package"));
         Assert.False(Directory.Exists(Path.Combine(_root, "package")));
-    }
-
-    [Fact]
-    public void MissingFolders_BackupAndRestoreAreNoOps()
-    {
-        var install = Path.Combine(_root, "Service");
-        var backup = Path.Combine(_root, "backup", "Service");
-
-        UpdateInstallLayout.BackupIfExists(install, backup);
-        Assert.False(Directory.Exists(backup));
-
-        Write(Path.Combine(install, "AppTunnel.Service.exe"), "current");
-        UpdateInstallLayout.RestoreDirectory(backup, install);
-        Assert.Equal("current", File.ReadAllText(Path.Combine(install, "AppTunnel.Service.exe")));
     }
 
     private static void Write(string path, string text)

@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.ServiceProcess;
 using System.Globalization;
-using System.Runtime.Versioning;
 using System.Text;
 using Locust.ClientUpdates;
 
@@ -11,7 +10,6 @@ internal static class Program
 {
     public const string DefaultServiceName = "AppTunnel Service";
 
-    [SupportedOSPlatform("windows")]
     private static int Main(string[] args)
     {
         UpdaterDiagnosticLog.Write(
@@ -229,7 +227,6 @@ internal static class Program
         return compact.Length <= 160 ? compact : compact[..160];
     }
 
-    [SupportedOSPlatform("windows")]
     private static void StopService(string name, TimeSpan timeout)
     {
         UpdaterDiagnosticLog.Write("SERVICE_QUERY", $"name={name}");
@@ -293,7 +290,6 @@ internal static class Program
         }
     }
 
-    [SupportedOSPlatform("windows")]
     private static void StartService(string name, TimeSpan timeout)
     {
         using var controller = new ServiceController(name);

@@ -1,4 +1,3 @@
-using System.Runtime.Versioning;
 using System.Security.Principal;
 
 namespace Locust.Updater;
@@ -19,9 +18,6 @@ internal static class UpdaterElevation
 
     public static Result Inspect()
     {
-        if (!OperatingSystem.IsWindows())
-            return new Result(Environment.UserName, false, "unknown", "not_windows (no Windows token)");
-
         using var id = WindowsIdentity.GetCurrent();
         var principal = new WindowsPrincipal(id);
         var isAdmin = principal.IsInRole(WindowsBuiltInRole.Administrator);
@@ -42,7 +38,6 @@ internal static class UpdaterElevation
         return result.IsAdministrator;
     }
 
-    [SupportedOSPlatform("windows")]
     private static string ResolveIntegrityLabel(WindowsIdentity identity)
     {
         try

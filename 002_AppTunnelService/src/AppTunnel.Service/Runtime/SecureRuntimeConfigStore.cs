@@ -1,4 +1,3 @@
-using System.Runtime.Versioning;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Text.Json;
@@ -119,7 +118,6 @@ public sealed class SecureRuntimeConfigStore : IRuntimeConfigStore
     }
 
     /// <summary>Protected ACL: full control for SYSTEM and Administrators only, inherited by the contents.</summary>
-    [SupportedOSPlatform("windows")]
     internal static DirectorySecurity CreateSystemAndAdministratorsOnlySecurity()
     {
         var security = new DirectorySecurity();

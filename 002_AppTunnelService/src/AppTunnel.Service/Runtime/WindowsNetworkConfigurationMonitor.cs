@@ -1,6 +1,5 @@
 using System.Management;
 using System.Runtime.InteropServices;
-using System.Runtime.Versioning;
 using Microsoft.Extensions.Logging;
 
 namespace AppTunnel.Service.Runtime;
@@ -62,7 +61,6 @@ public sealed class WindowsNetworkConfigurationMonitor : INetworkConfigurationMo
         return new NetworkConfigurationSnapshot(routes, dnsServers);
     }
 
-    [SupportedOSPlatform("windows")]
     private static IReadOnlyList<string> Query(string category, string query, Func<ManagementBaseObject, IEnumerable<string>> project)
     {
         try
@@ -91,11 +89,9 @@ public sealed class WindowsNetworkConfigurationMonitor : INetworkConfigurationMo
         }
     }
 
-    [SupportedOSPlatform("windows")]
     private static IEnumerable<string> DescribeRoute(ManagementBaseObject route)
         => [$"{route["DestinationPrefix"]} via {route["NextHop"]} if={route["InterfaceIndex"]}"];
 
-    [SupportedOSPlatform("windows")]
     private static IEnumerable<string> DescribeDnsServers(ManagementBaseObject entry)
     {
         var interfaceIndex = entry["InterfaceIndex"];

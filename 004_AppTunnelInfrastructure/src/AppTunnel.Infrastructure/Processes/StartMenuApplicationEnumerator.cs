@@ -1,6 +1,7 @@
 using System;
 using System.Buffers.Binary;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using AppTunnel.Core.Models;
@@ -125,7 +126,8 @@ public static class StartMenuApplicationEnumerator
         if (!unicode)
         {
             var end = text.IndexOf((byte)0);
-            return end < 0 ? null : Encoding.Latin1.GetString(text[..end]);
+            var ansi = CodePagesEncodingProvider.Instance.GetEncoding(CultureInfo.CurrentCulture.TextInfo.ANSICodePage);
+            return end < 0 ? null : (ansi ?? Encoding.Latin1).GetString(text[..end]);
         }
 
         for (var i = 0; i + 1 < text.Length; i += 2)

@@ -11,22 +11,12 @@ public sealed class DpapiLocalMachineKeyProtector : IPrivateKeyProtector
     public byte[] Protect(byte[] plaintextPrivateKey)
     {
         ArgumentNullException.ThrowIfNull(plaintextPrivateKey);
-        if (!OperatingSystem.IsWindows())
-        {
-            throw new PlatformNotSupportedException("DPAPI device key protection is available on Windows only.");
-        }
-
         return ProtectedData.Protect(plaintextPrivateKey, Entropy, DataProtectionScope.LocalMachine);
     }
 
     public byte[] Unprotect(byte[] protectedPrivateKey)
     {
         ArgumentNullException.ThrowIfNull(protectedPrivateKey);
-        if (!OperatingSystem.IsWindows())
-        {
-            throw new PlatformNotSupportedException("DPAPI device key protection is available on Windows only.");
-        }
-
         return ProtectedData.Unprotect(protectedPrivateKey, Entropy, DataProtectionScope.LocalMachine);
     }
 }
