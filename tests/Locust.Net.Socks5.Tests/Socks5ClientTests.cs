@@ -18,7 +18,7 @@ public sealed class Socks5ClientTests
             Upstream(listener, "user", "secret"), "10.9.8.7", 80,
             TimeSpan.FromSeconds(5), TimeSpan.FromSeconds(5), CancellationToken.None));
         Assert.Equal((byte)0x05, refused.ReplyCode);
-        Assert.Equal("10.9.8.7:80", (await peer).Target);
+        Assert.Equal("10.9.8.7:80", await peer);
 
         peer = RunPeerAsync(listener, connectReply: 0x00, authStatus: 0x01);
         var badCredentials = await Assert.ThrowsAsync<Socks5Exception>(() => Socks5Client.ConnectAsync(
@@ -60,10 +60,8 @@ public sealed class Socks5ClientTests
     private static Socks5UpstreamEndpoint Upstream(TcpListener listener, string username, string password) =>
         new() { Host = "127.0.0.1", Port = ((IPEndPoint)listener.LocalEndpoint).Port, Username = username, Password = password };
 
-    private sealed record PeerSeen(string Credentials, string Target);
-
-    /// <summary>A one-connection SOCKS5 server that requires username/password and answers CONNECT with the given reply.</summary>
-    private static async Task<PeerSeen> RunPeerAsync(TcpListener listener, byte connectReply, byte authStatus = 0x00)
+    /// <summary>A one-connection SOCKS5 server that requires username/password and answers CONNECT with the given reply; returns the CONNECT target.</summary>
+    private static async Task<string> RunPeerAsync(TcpListener listener, byte connectReply, byte authStatus = 0x00)
     {
         using var client = await listener.AcceptTcpClientAsync();
         var stream = client.GetStream();
@@ -73,12 +71,12 @@ public sealed class Socks5ClientTests
         await stream.WriteAsync(new byte[] { 0x05, 0x02 });
 
         var version = await ReadAsync(stream, 2);
-        var user = Encoding.UTF8.GetString(await ReadAsync(stream, version[1]));
-        var pass = Encoding.UTF8.GetString(await ReadAsync(stream, (await ReadAsync(stream, 1))[0]));
+        await ReadAsync(stream, version[1]);
+        await ReadAsync(stream, (await ReadAsync(stream, 1))[0]);
         await stream.WriteAsync(new byte[] { 0x01, authStatus });
         if (authStatus != 0x00)
         {
-            return new PeerSeen($"{user}:{pass}", string.Empty);
+            return string.Empty;
         }
 
         var request = await ReadAsync(stream, 4);
@@ -91,7 +89,7 @@ public sealed class Socks5ClientTests
         var port = await ReadAsync(stream, 2);
         await stream.WriteAsync(new byte[] { 0x05, connectReply, 0x00, 0x01, 127, 0, 0, 1, 0, 0 });
 
-        return new PeerSeen($"{user}:{pass}", $"{host}:{(port[0] << 8) | port[1]}");
+        return $"{host}:{(port[0] << 8) | port[1]}";
     }
 
     private static async Task<byte[]> ReadAsync(Stream stream, int count)
