@@ -1,11 +1,13 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using AppTunnel.Service.Runtime;
+using AppTunnel.Service.Runtime.Interception;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
 
 namespace AppTunnel.Service.Tests;
 
-/// <summary>Child process supervision and orphan cleanup with small real children (/bin/sh, a copy of sleep).</summary>
+/// <summary>Child process supervision, the ProxyBridge CLI start and orphan cleanup with small real children (/bin/sh, a copy of sleep).</summary>
 public sealed class RuntimeProcessTests : IDisposable
 {
     private const string ReadyLine = "TransparentProxy ready; listen=127.0.0.1/[::1]:57892";
@@ -71,6 +73,30 @@ public sealed class RuntimeProcessTests : IDisposable
         {
             stranger.Kill();
             orphan.Kill();
+        }
+    }
+
+    [Fact]
+    public async Task ProxyBridgeStartCancelledWhileTheCliSettlesStopsTheCliAndRemovesItsProfile()
+    {
+        var paths = new Stage3RuntimePaths();
+        var workDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "LOCUST VPN", "proxybridge", "locust-owned");
+        await File.WriteAllTextAsync(paths.ProxyBridgeCliExecutable, "#!/bin/sh\nexec sleep 30\n");
+        File.SetUnixFileMode(paths.ProxyBridgeCliExecutable, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var engine = new ProxyBridgeInterceptionEngine(paths, NullLogger<ProxyBridgeInterceptionEngine>.Instance);
+        using var cancel = new CancellationTokenSource(TimeSpan.FromMilliseconds(300));
+        try
+        {
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(
+                () => engine.StartAsync(new TrafficInterceptionStartRequest(["/opt/app/app.exe"], 57892, Environment.ProcessId), cancel.Token));
+
+            Assert.False(engine.IsRunning);
+            Assert.Empty(Directory.EnumerateFiles(workDirectory, $"{ProxyBridgeInterceptionEngine.ProfileFilePrefix}*"));
+        }
+        finally
+        {
+            await engine.StopAsync(CancellationToken.None);
+            File.Delete(paths.ProxyBridgeCliExecutable);
         }
     }
 

@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using Locust.Gateway.Configuration;
 using Locust.Gateway.Contracts;
 using Locust.Gateway.Protocol;
 using Locust.Gateway.Relay;
@@ -20,6 +21,7 @@ public sealed class GatewayRelayTests : IDisposable
     private readonly string _dir = Directory.CreateTempSubdirectory("locust-gateway-").FullName;
     private readonly string _token = GatewayTokenCrypto.CreateToken();
     private readonly int _port = FreePort();
+    private readonly int _healthPort = FreePort();
     private readonly Socks5Upstream _upstream = new("user", "secret");
     private readonly SqliteGatewaySessionStore _store;
 
@@ -110,6 +112,39 @@ public sealed class GatewayRelayTests : IDisposable
         Assert.Contains("Production Gateway cannot use plaintext transport", error.Message);
     }
 
+    [Fact]
+    public async Task HealthStillAnswersAfterProbesThatResetBeforeTheirAnswer()
+    {
+        using var host = await StartGatewayAsync(null);
+        using var http = new HttpClient();
+        Assert.Contains("\"status\":\"ok\"", await http.GetStringAsync($"http://127.0.0.1:{_healthPort}/"));
+        for (var probe = 0; probe < 20; probe++)
+        {
+            using var client = new TcpClient { LingerState = new LingerOption(true, 0) };
+            await client.ConnectAsync(IPAddress.Loopback, _healthPort);
+            await client.GetStream().WriteAsync("GET / HTTP/1.1\r\nHost: 127.0.0.1\r\n\r\n"u8.ToArray());
+            client.Close();
+            await Task.Delay(20);
+        }
+
+        Assert.Contains("\"status\":\"ok\"", await http.GetStringAsync($"http://127.0.0.1:{_healthPort}/"));
+        await host.StopAsync();
+    }
+
+    [Fact]
+    public void MalformedLegacySecretsLeaveTheChangedRuntimeProfilesResolvable()
+    {
+        var runtime = Path.Combine(_dir, "vpn-upstreams.runtime.json");
+        var legacy = Path.Combine(_dir, "upstream.local.json");
+        File.WriteAllText(legacy, """{"ES":{"Host":"127.0.0.1","Port":1081,"Username":"u","Password":"p"}}""");
+        var resolver = UpstreamSocksResolver.Load(_dir, new LocustGatewayOptions { VpnUpstreamRuntimePath = runtime, UpstreamSecretsPath = legacy });
+
+        File.WriteAllText(legacy, """{"ES": {broken""");
+        File.WriteAllText(runtime, """{"countries":{"US":[{"host":"127.0.0.1","port":1082,"username":"u","passwordProtectedBase64":"UExBSU46cA=="}]}}""");
+
+        Assert.Equal(1082, Assert.Single(resolver.ResolveAll("US")).Port);
+    }
+
     public void Dispose()
     {
         _upstream.Dispose();
@@ -121,7 +156,7 @@ public sealed class GatewayRelayTests : IDisposable
     [
         "--environment", environment,
         $"--LocustGateway:ListenPort={_port}",
-        $"--LocustGateway:HealthPort={FreePort()}",
+        $"--LocustGateway:HealthPort={_healthPort}",
         $"--LocustGateway:GatewaySessionStorePath={DbPath}",
         $"--LocustGateway:VpnUpstreamRuntimePath={Path.Combine(_dir, "vpn-upstreams.runtime.json")}",
         $"--LocustGateway:UpstreamSecretsPath={Path.Combine(_dir, "upstream.local.json")}",

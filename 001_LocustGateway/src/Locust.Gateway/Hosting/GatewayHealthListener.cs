@@ -42,10 +42,18 @@ public sealed class GatewayHealthListener : BackgroundService
                 break;
             }
 
-            context.Response.ContentType = "application/json";
-            context.Response.ContentLength64 = body.Length;
-            await context.Response.OutputStream.WriteAsync(body, stoppingToken).ConfigureAwait(false);
-            context.Response.Close();
+            try
+            {
+                context.Response.ContentType = "application/json";
+                context.Response.ContentLength64 = body.Length;
+                await context.Response.OutputStream.WriteAsync(body, stoppingToken).ConfigureAwait(false);
+                context.Response.Close();
+            }
+            catch (HttpListenerException)
+            {
+                // The probe client went away before or while its answer was written.
+                context.Response.Abort();
+            }
         }
     }
 }

@@ -143,7 +143,16 @@ public sealed class ProxyBridgeInterceptionEngine : ITrafficInterceptionEngine
         _process.BeginOutputReadLine();
         _process.BeginErrorReadLine();
 
-        await Task.Delay(1500, cancellationToken).ConfigureAwait(false);
+        try
+        {
+            await Task.Delay(1500, cancellationToken).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException)
+        {
+            await StopAsync(CancellationToken.None).ConfigureAwait(false);
+            throw;
+        }
+
         if (_process.HasExited)
         {
             var code = _process.ExitCode;

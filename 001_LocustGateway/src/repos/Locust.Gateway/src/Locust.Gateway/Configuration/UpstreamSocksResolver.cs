@@ -215,10 +215,19 @@ public sealed class UpstreamSocksResolver : IUpstreamSocksResolver
         }
 
         var json = File.ReadAllText(secretsPath);
-        var doc = JsonSerializer.Deserialize<UpstreamSecretsDocument>(json, new JsonSerializerOptions
+        UpstreamSecretsDocument? doc;
+        try
         {
-            PropertyNameCaseInsensitive = true,
-        });
+            doc = JsonSerializer.Deserialize<UpstreamSecretsDocument>(json, new JsonSerializerOptions
+            {
+                PropertyNameCaseInsensitive = true,
+            });
+        }
+        catch (JsonException)
+        {
+            // Malformed legacy secrets file: ignore it.
+            return;
+        }
 
         if (doc?.US is not null)
         {
