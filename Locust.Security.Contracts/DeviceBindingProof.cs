@@ -7,9 +7,9 @@ namespace Locust.Security.Contracts;
 /// </summary>
 public static class DeviceBindingProof
 {
-    public const string PurposeCountryId = "DEVICE-BIND";
+    public const string Purpose = "DEVICE-BIND";
 
-    public const string ReauthPurposeCountryId = "DEVICE-REAUTH";
+    public const string ReauthPurpose = "DEVICE-REAUTH";
     public const int MaxDisplayNameLength = 64;
 
     public const string DefaultDisplayName = DeviceDisplayNames.BaseLabel;
