@@ -78,8 +78,7 @@ public static class StoreTlsCertificateLoader
         if (string.IsNullOrWhiteSpace(thumbprint))
             return string.Empty;
 
-        var builder = thumbprint.Where(char.IsLetterOrDigit).ToArray();
-        return new string(builder).ToUpperInvariant();
+        return new string(thumbprint.Where(char.IsLetterOrDigit).ToArray()).ToUpperInvariant();
     }
 
     public static bool TryParseStoreLocation(string? value, out StoreLocation location)
