@@ -131,16 +131,16 @@ public sealed class UpstreamSocksResolver : IUpstreamSocksResolver
             return;
         }
 
-        var w = File.GetLastWriteTimeUtc(_runtimePath);
-        if (w == _runtimeWriteUtc)
+        var writeUtc = File.GetLastWriteTimeUtc(_runtimePath);
+        if (writeUtc == _runtimeWriteUtc)
         {
             return;
         }
 
         lock (_gate)
         {
-            w = File.GetLastWriteTimeUtc(_runtimePath);
-            if (w == _runtimeWriteUtc)
+            writeUtc = File.GetLastWriteTimeUtc(_runtimePath);
+            if (writeUtc == _runtimeWriteUtc)
             {
                 return;
             }
@@ -154,7 +154,7 @@ public sealed class UpstreamSocksResolver : IUpstreamSocksResolver
             }
 
             _map = map;
-            _runtimeWriteUtc = w;
+            _runtimeWriteUtc = writeUtc;
         }
     }
 
