@@ -17,13 +17,13 @@ public static class GatewayTransportPolicy
         if (string.IsNullOrWhiteSpace(options.ListenHost))
             throw new InvalidOperationException("LocustGateway:ListenHost is required.");
 
-        var transmission = ResolveTransportSecurity(options);
+        var transport = ResolveTransportSecurity(options);
         var loopbackListen = IsLoopbackHost(options.ListenHost);
 
-        if (environment is not null && environment.IsProduction() && transmission == GatewayTransportSecurity.Plaintext)
+        if (environment is not null && environment.IsProduction() && transport == GatewayTransportSecurity.Plaintext)
             throw new InvalidOperationException("Production Gateway cannot use plaintext transport. Set TransportSecurity=Tls.");
 
-        if (transmission == GatewayTransportSecurity.Plaintext)
+        if (transport == GatewayTransportSecurity.Plaintext)
         {
             if (!loopbackListen)
                 throw new InvalidOperationException("Plaintext Gateway transport requires a loopback ListenHost (127.0.0.1 / localhost / ::1).");
@@ -48,10 +48,10 @@ public static class GatewayTransportPolicy
                 throw new InvalidOperationException("TLS Gateway requires a valid LocustGateway:Certificate:Thumbprint.");
         }
 
-        if (options.AllowRemoteClients && transmission != GatewayTransportSecurity.Tls)
+        if (options.AllowRemoteClients && transport != GatewayTransportSecurity.Tls)
             throw new InvalidOperationException("AllowRemoteClients requires TransportSecurity=Tls.");
 
-        if (!loopbackListen && transmission != GatewayTransportSecurity.Tls)
+        if (!loopbackListen && transport != GatewayTransportSecurity.Tls)
             throw new InvalidOperationException("Non-loopback ListenHost requires TransportSecurity=Tls.");
     }
 
