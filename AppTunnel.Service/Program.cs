@@ -41,7 +41,7 @@ internal class Program
                 : new CurrentProcessIdentityResolver());
         builder.Services.AddSingleton<IClientAuthorizationPolicy, WindowsClientAuthorizationPolicy>();
         builder.Services.AddSingleton<SecuredNamedPipeFactory>();
-        builder.Services.AddSingleton<Stage3RuntimePaths>();
+        builder.Services.AddSingleton<RuntimeExecutablePaths>();
         builder.Services.AddSingleton<WindowsJobObject>();
         builder.Services.AddSingleton<IRuntimeConfigStore, SecureRuntimeConfigStore>();
         builder.Services.AddSingleton<IMihomoRuntime, WindowsMihomoRuntime>();

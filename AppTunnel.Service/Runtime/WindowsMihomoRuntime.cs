@@ -5,13 +5,13 @@ namespace AppTunnel.Service.Runtime;
 
 public sealed class WindowsMihomoRuntime : IMihomoRuntime, IDisposable
 {
-    private readonly Stage3RuntimePaths _paths;
+    private readonly RuntimeExecutablePaths _paths;
     private readonly WindowsJobObject _job;
     private readonly Microsoft.Extensions.Logging.ILogger<WindowsMihomoRuntime> _logger;
     private SupervisedChildProcess? _process;
 
     public WindowsMihomoRuntime(
-        Stage3RuntimePaths paths,
+        RuntimeExecutablePaths paths,
         WindowsJobObject job,
         Microsoft.Extensions.Logging.ILogger<WindowsMihomoRuntime> logger)
     {

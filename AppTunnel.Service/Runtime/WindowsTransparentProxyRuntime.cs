@@ -6,13 +6,13 @@ public sealed class WindowsTransparentProxyRuntime : ITransparentProxyRuntime, I
 {
     public const int ListenPort = 57892;
 
-    private readonly Stage3RuntimePaths _paths;
+    private readonly RuntimeExecutablePaths _paths;
     private readonly WindowsJobObject _job;
     private readonly Microsoft.Extensions.Logging.ILogger<WindowsTransparentProxyRuntime> _logger;
     private SupervisedChildProcess? _process;
 
     public WindowsTransparentProxyRuntime(
-        Stage3RuntimePaths paths,
+        RuntimeExecutablePaths paths,
         WindowsJobObject job,
         Microsoft.Extensions.Logging.ILogger<WindowsTransparentProxyRuntime> logger)
     {

@@ -79,7 +79,7 @@ public sealed class RuntimeProcessTests : IDisposable
     [Fact]
     public async Task ProxyBridgeStartCancelledWhileTheCliSettlesStopsTheCliAndRemovesItsProfile()
     {
-        var paths = new Stage3RuntimePaths();
+        var paths = new RuntimeExecutablePaths();
         var workDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "LOCUST VPN", "proxybridge", "locust-owned");
         await File.WriteAllTextAsync(paths.ProxyBridgeCliExecutable, "#!/bin/sh\nexec sleep 30\n");
         File.SetUnixFileMode(paths.ProxyBridgeCliExecutable, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);

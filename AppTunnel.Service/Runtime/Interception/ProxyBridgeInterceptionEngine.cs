@@ -20,14 +20,14 @@ public sealed class ProxyBridgeInterceptionEngine : ITrafficInterceptionEngine
     public const string ProfileFilePrefix = "locust-pb-";
     public const int DefaultProxyConfigId = 1;
 
-    private readonly Stage3RuntimePaths _paths;
+    private readonly RuntimeExecutablePaths _paths;
     private readonly ILogger<ProxyBridgeInterceptionEngine> _logger;
     private Process? _process;
     private string? _profilePath;
     private int _ruleCount;
     private string? _workDirectory;
 
-    public ProxyBridgeInterceptionEngine(Stage3RuntimePaths paths, ILogger<ProxyBridgeInterceptionEngine> logger)
+    public ProxyBridgeInterceptionEngine(RuntimeExecutablePaths paths, ILogger<ProxyBridgeInterceptionEngine> logger)
     {
         _paths = paths;
         _logger = logger;

@@ -7,13 +7,13 @@ public sealed class TrafficInterceptionEngineFactory : ITrafficInterceptionEngin
 {
     private readonly IDriverRuntime _driver;
     private readonly IWfpRuntime _wfp;
-    private readonly Stage3RuntimePaths _paths;
+    private readonly RuntimeExecutablePaths _paths;
     private readonly ILoggerFactory _loggerFactory;
 
     public TrafficInterceptionEngineFactory(
         IDriverRuntime driver,
         IWfpRuntime wfp,
-        Stage3RuntimePaths paths,
+        RuntimeExecutablePaths paths,
         ILoggerFactory loggerFactory)
     {
         _driver = driver;

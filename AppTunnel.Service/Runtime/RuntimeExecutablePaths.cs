@@ -3,9 +3,9 @@ namespace AppTunnel.Service.Runtime;
 /// <summary>
 /// Bundled runtime executables, installed beside AppTunnel.Service.exe.
 /// </summary>
-public sealed class Stage3RuntimePaths
+public sealed class RuntimeExecutablePaths
 {
-    public Stage3RuntimePaths()
+    public RuntimeExecutablePaths()
     {
         var serviceDirectory = AppContext.BaseDirectory;
         MihomoExecutable = Path.Combine(serviceDirectory, "mihomo.exe");
