@@ -81,7 +81,7 @@ public sealed class WindowsMihomoRuntime : IMihomoRuntime, IDisposable
     {
         cancellationToken.ThrowIfCancellationRequested();
         await StopAsync(cancellationToken).ConfigureAwait(false);
-        Stage3OrphanProcessCleaner.CleanupMihomo(_paths.MihomoExecutable);
+        OrphanProcessCleaner.CleanupMihomo(_paths.MihomoExecutable);
     }
 
     public void Dispose()

@@ -152,7 +152,7 @@ public sealed class WindowsTransparentProxyRuntime : ITransparentProxyRuntime, I
     {
         cancellationToken.ThrowIfCancellationRequested();
         await StopAsync(cancellationToken).ConfigureAwait(false);
-        Stage3OrphanProcessCleaner.CleanupTransparentProxy(_paths.TransparentProxyExecutable);
+        OrphanProcessCleaner.CleanupTransparentProxy(_paths.TransparentProxyExecutable);
     }
 
     public void Dispose()

@@ -64,7 +64,7 @@ public sealed class RuntimeProcessTests : IDisposable
         using var stranger = Process.Start(elsewhere, "30");
         try
         {
-            Stage3OrphanProcessCleaner.CleanupMihomo(bundled);
+            OrphanProcessCleaner.CleanupMihomo(bundled);
 
             Assert.True(orphan.WaitForExit(5000));
             Assert.False(stranger.HasExited);
