@@ -119,7 +119,7 @@ public sealed class WindowsMihomoRuntime : IMihomoRuntime, IDisposable
         {
             using var client = new HttpClient { Timeout = TimeSpan.FromMilliseconds(400) };
             using var response = await client.GetAsync(
-                $"http://127.0.0.1:{33332}/version",
+                "http://127.0.0.1:33332/version",
                 cancellationToken).ConfigureAwait(false);
             return response.IsSuccessStatusCode;
         }
