@@ -5,13 +5,13 @@ namespace AppTunnel.Service.Runtime;
 
 public sealed class WindowsMihomoRuntime : IMihomoRuntime, IDisposable
 {
-    private readonly Stage3RuntimePaths _paths;
+    private readonly RuntimeExecutablePaths _paths;
     private readonly WindowsJobObject _job;
     private readonly Microsoft.Extensions.Logging.ILogger<WindowsMihomoRuntime> _logger;
     private SupervisedChildProcess? _process;
 
     public WindowsMihomoRuntime(
-        Stage3RuntimePaths paths,
+        RuntimeExecutablePaths paths,
         WindowsJobObject job,
         Microsoft.Extensions.Logging.ILogger<WindowsMihomoRuntime> logger)
     {
@@ -81,7 +81,7 @@ public sealed class WindowsMihomoRuntime : IMihomoRuntime, IDisposable
     {
         cancellationToken.ThrowIfCancellationRequested();
         await StopAsync(cancellationToken).ConfigureAwait(false);
-        Stage3OrphanProcessCleaner.CleanupMihomo(_paths.MihomoExecutable);
+        OrphanProcessCleaner.CleanupMihomo(_paths.MihomoExecutable);
     }
 
     public void Dispose()
@@ -119,7 +119,7 @@ public sealed class WindowsMihomoRuntime : IMihomoRuntime, IDisposable
         {
             using var client = new HttpClient { Timeout = TimeSpan.FromMilliseconds(400) };
             using var response = await client.GetAsync(
-                $"http://127.0.0.1:{33332}/version",
+                "http://127.0.0.1:33332/version",
                 cancellationToken).ConfigureAwait(false);
             return response.IsSuccessStatusCode;
         }
