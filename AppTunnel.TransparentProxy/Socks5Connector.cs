@@ -41,9 +41,9 @@ internal static class Socks5Connector
 
             var boundAddressLength = responseHeader[3] switch
             {
-                0x01 => 4,
-                0x04 => 16,
-                0x03 => await ReadDomainLengthAsync(stream, cancellationToken),
+                Socks5ConnectRequest.AddressTypeIpv4 => 4,
+                Socks5ConnectRequest.AddressTypeIpv6 => 16,
+                Socks5ConnectRequest.AddressTypeDomain => await ReadDomainLengthAsync(stream, cancellationToken),
                 _ => throw new IOException("Invalid SOCKS5 address type.")
             };
             var boundPort = new byte[boundAddressLength + 2];
