@@ -46,8 +46,8 @@ internal static class Socks5Connector
                 Socks5ConnectRequest.AddressTypeDomain => await ReadDomainLengthAsync(stream, cancellationToken),
                 _ => throw new IOException("Invalid SOCKS5 address type.")
             };
-            var boundPort = new byte[boundAddressLength + 2];
-            await ReadExactlyAsync(stream, boundPort, cancellationToken);
+            var boundAddressAndPort = new byte[boundAddressLength + 2];
+            await ReadExactlyAsync(stream, boundAddressAndPort, cancellationToken);
             return socket;
         }
         catch
