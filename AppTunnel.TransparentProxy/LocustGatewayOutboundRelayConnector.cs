@@ -179,7 +179,7 @@ internal sealed class LocustGatewayOutboundRelayConnector : IOutboundRelayConnec
     internal static string ResolveDestinationHost(IPEndPoint originalDestination)
     {
         return TelegramSocksDomainEncoding.TryGetDomainHostname(originalDestination.Address, out var hostname)
-            ? hostname!
+            ? hostname
             : originalDestination.Address.ToString();
     }
 

@@ -105,7 +105,7 @@ internal sealed record ProxyOptions(
                 TransparentProxyRelayMode.LocustGateway,
                 gatewayHost.Trim(),
                 gatewayPort,
-                Path.GetFullPath(sessionFile)!,
+                Path.GetFullPath(sessionFile),
                 transportSecurity,
                 string.IsNullOrWhiteSpace(gatewayTlsServerName) ? null : gatewayTlsServerName.Trim(),
                 inboundMode);
