@@ -1,5 +1,4 @@
 using System.Buffers.Binary;
-using System.Text;
 
 namespace AppTunnel.Core.Models;
 
@@ -132,28 +131,5 @@ public readonly record struct SessionTrafficSnapshot(long BytesUploaded, long By
         {
             // A leftover .tmp is harmless: the snapshot itself is already on disk.
         }
-    }
-
-    public override string ToString()
-    {
-        var builder = new StringBuilder();
-        builder.Append(nameof(SessionTrafficSnapshot));
-        builder.Append(" { ");
-        if (PrintMembers(builder))
-        {
-            builder.Append(' ');
-        }
-
-        builder.Append('}');
-        return builder.ToString();
-    }
-
-    private bool PrintMembers(StringBuilder builder)
-    {
-        builder.Append("BytesUploaded = ");
-        builder.Append(BytesUploaded.ToString());
-        builder.Append(", BytesDownloaded = ");
-        builder.Append(BytesDownloaded.ToString());
-        return true;
     }
 }
