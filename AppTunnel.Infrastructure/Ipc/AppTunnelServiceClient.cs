@@ -58,7 +58,7 @@ public sealed class AppTunnelServiceClient : IAppTunnelServiceClient
         ArgumentNullException.ThrowIfNull(request);
         var envelope = new IpcRequestEnvelope
         {
-            ProtocolVersion = 1,
+            ProtocolVersion = AppTunnelIpcProtocol.Version,
             RequestId = Guid.NewGuid(),
             Operation = IpcOperation.Connect,
             ConnectRequest = request
@@ -75,7 +75,7 @@ public sealed class AppTunnelServiceClient : IAppTunnelServiceClient
         ArgumentNullException.ThrowIfNull(request);
         var envelope = new IpcRequestEnvelope
         {
-            ProtocolVersion = 1,
+            ProtocolVersion = AppTunnelIpcProtocol.Version,
             RequestId = Guid.NewGuid(),
             Operation = IpcOperation.Disconnect,
             DisconnectRequest = request
@@ -92,7 +92,7 @@ public sealed class AppTunnelServiceClient : IAppTunnelServiceClient
         ArgumentNullException.ThrowIfNull(request);
         var envelope = new IpcRequestEnvelope
         {
-            ProtocolVersion = 1,
+            ProtocolVersion = AppTunnelIpcProtocol.Version,
             RequestId = Guid.NewGuid(),
             Operation = IpcOperation.GetStatus,
             RuntimeStatusRequest = request
@@ -145,7 +145,7 @@ public sealed class AppTunnelServiceClient : IAppTunnelServiceClient
                 _options.MaximumMessageBytes,
                 requestLifetime.Token).ConfigureAwait(false);
 
-            if (response.ProtocolVersion != 1)
+            if (response.ProtocolVersion != AppTunnelIpcProtocol.Version)
             {
                 throw new AppTunnelServiceClientException(
                     ServiceErrorCode.ServiceUnavailable,

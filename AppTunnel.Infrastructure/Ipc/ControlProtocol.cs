@@ -24,7 +24,7 @@ public sealed class IpcRequestEnvelope
 
 public sealed class IpcResponseEnvelope
 {
-    public int ProtocolVersion { get; init; } = 1;
+    public int ProtocolVersion { get; init; } = AppTunnelIpcProtocol.Version;
 
     public Guid RequestId { get; init; }
 
