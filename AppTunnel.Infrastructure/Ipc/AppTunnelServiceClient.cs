@@ -16,7 +16,7 @@ public sealed class AppTunnelServiceClientOptions
 
     public TimeSpan RequestTimeout { get; init; } = TimeSpan.FromSeconds(60);
 
-    public int MaximumMessageBytes { get; init; } = 65536;
+    public int MaximumMessageBytes { get; init; } = AppTunnelIpcProtocol.DefaultMaximumMessageBytes;
 }
 
 public sealed class AppTunnelServiceClientException : Exception
