@@ -99,9 +99,9 @@ namespace AppTunnel.WfpControl
                 AddCallout(AppTunnelWfpGuids.AuthConnectV6, WfpNative.LayerAuthConnectV6, "AppTunnel redirected authorization IPv6");
                 foreach (var application in applications)
                 {
-                    foreach (var template in WfpAppFilterKeys.CreateDefinitionsForApplication(application.ApplicationId))
+                    foreach (var definition in WfpAppFilterKeys.CreateDefinitionsForApplication(application.ApplicationId))
                     {
-                        AddTcpAppFilter(template, application.Blob);
+                        AddTcpAppFilter(definition, application.Blob);
                     }
                 }
 
