@@ -305,7 +305,7 @@ namespace AppTunnel.WfpControl
         private static void Delete(IntPtr engine, Guid key, DeleteByKey delete, uint notFoundStatus, string name, ICollection<string>? reportDeleted)
         {
             uint status = delete(engine, ref key);
-            if (status == 0)
+            if (status == WfpNative.Success)
             {
                 reportDeleted?.Add(name);
                 return;
