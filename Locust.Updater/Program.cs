@@ -119,7 +119,7 @@ internal static class Program
                 UpdaterDiagnosticLog.Write("APP_RELAUNCH", "pass");
                 try
                 {
-                    UpdateInstallLayout.TryDeleteDirectory(updateArgs.PackageDir);
+                    UpdateInstallLayout.DeleteDirectoryIfExists(updateArgs.PackageDir);
                 }
                 catch (Exception cleanupEx)
                 {

@@ -41,7 +41,7 @@ public static class UpdateInstallLayout
     }
 
     /// <summary>Deletes a folder tree when it exists; IO and access errors reach the caller.</summary>
-    public static void TryDeleteDirectory(string path)
+    public static void DeleteDirectoryIfExists(string path)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(path);
         if (Directory.Exists(path))

@@ -57,7 +57,7 @@ public sealed class UpdaterTests : IDisposable
         Assert.Equal("old-ru", File.ReadAllText(Path.Combine(install, "lang", "ru.json")));
         Assert.False(File.Exists(Path.Combine(install, "added.dll")));
 
-        UpdateInstallLayout.TryDeleteDirectory(Path.Combine(_root, "package"));
+        UpdateInstallLayout.DeleteDirectoryIfExists(Path.Combine(_root, "package"));
         Assert.False(Directory.Exists(Path.Combine(_root, "package")));
     }
 
