@@ -11,19 +11,19 @@ internal class Program
 {
     private static async Task<int> Main(string[] args)
     {
-        if (PocMihomoConfigCommand.IsRequested(args))
+        if (MihomoConfigCommand.IsRequested(args))
         {
-            return PocMihomoConfigCommand.Run(args);
+            return MihomoConfigCommand.Run(args);
         }
 
-        if (Stage3BaselineCommand.IsRequested(args))
+        if (NetworkBaselineCheckCommand.IsRequested(args))
         {
-            return await Stage3BaselineCommand.RunAsync();
+            return await NetworkBaselineCheckCommand.RunAsync();
         }
 
-        if (Stage3ServiceClientCommand.IsRequested(args))
+        if (ServiceClientCommand.IsRequested(args))
         {
-            return await Stage3ServiceClientCommand.RunAsync(args);
+            return await ServiceClientCommand.RunAsync(args);
         }
 
         var isWindowsService = WindowsServiceHelpers.IsWindowsService();

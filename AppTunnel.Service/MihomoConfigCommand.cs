@@ -6,7 +6,7 @@ using AppTunnel.Infrastructure.Tunnel;
 
 namespace AppTunnel.Service;
 
-internal static class PocMihomoConfigCommand
+internal static class MihomoConfigCommand
 {
     public static bool IsRequested(string[] args)
     {

@@ -3,7 +3,7 @@ using Microsoft.Extensions.Logging;
 
 namespace AppTunnel.Service;
 
-internal static class Stage3BaselineCommand
+internal static class NetworkBaselineCheckCommand
 {
     internal const string Argument = "--stage3-baseline-check";
 

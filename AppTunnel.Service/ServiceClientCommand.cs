@@ -5,7 +5,7 @@ using AppTunnel.Infrastructure.Settings;
 
 namespace AppTunnel.Service;
 
-internal static class Stage3ServiceClientCommand
+internal static class ServiceClientCommand
 {
     public static bool IsRequested(string[] args) =>
         args.Length > 0 &&
