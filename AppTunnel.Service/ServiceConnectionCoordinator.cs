@@ -330,7 +330,7 @@ public sealed class ServiceConnectionCoordinator : IServiceConnectionManager
                         $"SessionId={runtimeSessionId:N}; " +
                         $"ChannelId={SanitizeMetadata(proxySession.ServerId)}; " +
                         $"CountryId={SanitizeMetadata(tunnelGateway.CountryId)}; " +
-                        $"ProbePath=TransparentProxy:{57892}; " +
+                        $"ProbePath=TransparentProxy:{WindowsTransparentProxyRuntime.ListenPort}; " +
                         "ProbeTarget=channel-health-check");
                     ConnectAttemptLog.Write(
                         "END_TO_END_HEALTH_BEGIN",
@@ -338,13 +338,13 @@ public sealed class ServiceConnectionCoordinator : IServiceConnectionManager
                     try
                     {
                         await LocustChannelEndToEndProbe
-                            .ProbeThroughTransparentProxyAsync("127.0.0.1", 57892, cancellationToken)
+                            .ProbeThroughTransparentProxyAsync("127.0.0.1", WindowsTransparentProxyRuntime.ListenPort, cancellationToken)
                             .ConfigureAwait(false);
                         ConnectAttemptLog.Write(
                             "CHANNEL_PROBE_PASS",
                             $"SessionId={runtimeSessionId:N}; " +
                             $"ChannelId={SanitizeMetadata(proxySession.ServerId)}; " +
-                            $"ProbePath=TransparentProxy:{57892}");
+                            $"ProbePath=TransparentProxy:{WindowsTransparentProxyRuntime.ListenPort}");
                         ConnectAttemptLog.Write(
                             "END_TO_END_HEALTH_PASS",
                             $"SessionId={runtimeSessionId:N}");
@@ -1052,7 +1052,7 @@ public sealed class ServiceConnectionCoordinator : IServiceConnectionManager
                 try
                 {
                     await LocustChannelEndToEndProbe
-                        .ProbeThroughTransparentProxyAsync("127.0.0.1", 57892, cancellationToken)
+                        .ProbeThroughTransparentProxyAsync("127.0.0.1", WindowsTransparentProxyRuntime.ListenPort, cancellationToken)
                         .ConfigureAwait(false);
                     Interlocked.Exchange(ref _channelHealthFailures, 0);
                 }
