@@ -1045,8 +1045,6 @@ public sealed class ServiceConnectionCoordinator : IServiceConnectionManager
                     {
                         return;
                     }
-
-                    _ = _activeProxySession.GatewaySession;
                 }
 
                 try
