@@ -224,7 +224,7 @@ public sealed class ServiceConnectionCoordinator : IServiceConnectionManager
             client.SidHash);
 
         ProxyRuntimeSession? proxySession = null;
-        var runtimeConnectSucceeded = false;
+        var runtimeConnectStarted = false;
         try
         {
                 var authContext = normalized.AccountSessionToken;
@@ -312,7 +312,7 @@ public sealed class ServiceConnectionCoordinator : IServiceConnectionManager
                         RelayMode: OutboundRelayMode.DirectSocks,
                         GatewaySession: null);
                 }
-                runtimeConnectSucceeded = true;
+                runtimeConnectStarted = true;
 
                 ConnectAttemptLog.Write(
                     "RUNTIME_PREPARE_BEGIN",
@@ -382,7 +382,7 @@ public sealed class ServiceConnectionCoordinator : IServiceConnectionManager
                 ConnectionState.Connecting.ToString(),
                 $"SessionId={runtimeSessionId:N}");
             await ReleaseActiveProxySessionAsync(runtimeSessionId, proxySession, CancellationToken.None).ConfigureAwait(false);
-            if (runtimeConnectSucceeded)
+            if (runtimeConnectStarted)
             {
                 await EnsureRuntimeDisconnectedAsync().ConfigureAwait(false);
             }
