@@ -224,7 +224,7 @@ public sealed class ServiceConnectionCoordinator : IServiceConnectionManager
             client.SidHash);
 
         ProxyRuntimeSession? proxySession = null;
-        var runtimeConnectSucceeded = false;
+        var runtimeConnectStarted = false;
         try
         {
                 var authContext = normalized.AccountSessionToken;
@@ -312,7 +312,7 @@ public sealed class ServiceConnectionCoordinator : IServiceConnectionManager
                         RelayMode: OutboundRelayMode.DirectSocks,
                         GatewaySession: null);
                 }
-                runtimeConnectSucceeded = true;
+                runtimeConnectStarted = true;
 
                 ConnectAttemptLog.Write(
                     "RUNTIME_PREPARE_BEGIN",
@@ -330,7 +330,7 @@ public sealed class ServiceConnectionCoordinator : IServiceConnectionManager
                         $"SessionId={runtimeSessionId:N}; " +
                         $"ChannelId={SanitizeMetadata(proxySession.ServerId)}; " +
                         $"CountryId={SanitizeMetadata(tunnelGateway.CountryId)}; " +
-                        $"ProbePath=TransparentProxy:{57892}; " +
+                        $"ProbePath=TransparentProxy:{WindowsTransparentProxyRuntime.ListenPort}; " +
                         "ProbeTarget=channel-health-check");
                     ConnectAttemptLog.Write(
                         "END_TO_END_HEALTH_BEGIN",
@@ -338,13 +338,13 @@ public sealed class ServiceConnectionCoordinator : IServiceConnectionManager
                     try
                     {
                         await LocustChannelEndToEndProbe
-                            .ProbeThroughTransparentProxyAsync("127.0.0.1", 57892, cancellationToken)
+                            .ProbeThroughTransparentProxyAsync("127.0.0.1", WindowsTransparentProxyRuntime.ListenPort, cancellationToken)
                             .ConfigureAwait(false);
                         ConnectAttemptLog.Write(
                             "CHANNEL_PROBE_PASS",
                             $"SessionId={runtimeSessionId:N}; " +
                             $"ChannelId={SanitizeMetadata(proxySession.ServerId)}; " +
-                            $"ProbePath=TransparentProxy:{57892}");
+                            $"ProbePath=TransparentProxy:{WindowsTransparentProxyRuntime.ListenPort}");
                         ConnectAttemptLog.Write(
                             "END_TO_END_HEALTH_PASS",
                             $"SessionId={runtimeSessionId:N}");
@@ -382,7 +382,7 @@ public sealed class ServiceConnectionCoordinator : IServiceConnectionManager
                 ConnectionState.Connecting.ToString(),
                 $"SessionId={runtimeSessionId:N}");
             await ReleaseActiveProxySessionAsync(runtimeSessionId, proxySession, CancellationToken.None).ConfigureAwait(false);
-            if (runtimeConnectSucceeded)
+            if (runtimeConnectStarted)
             {
                 await EnsureRuntimeDisconnectedAsync().ConfigureAwait(false);
             }
@@ -1045,14 +1045,12 @@ public sealed class ServiceConnectionCoordinator : IServiceConnectionManager
                     {
                         return;
                     }
-
-                    _ = _activeProxySession.GatewaySession;
                 }
 
                 try
                 {
                     await LocustChannelEndToEndProbe
-                        .ProbeThroughTransparentProxyAsync("127.0.0.1", 57892, cancellationToken)
+                        .ProbeThroughTransparentProxyAsync("127.0.0.1", WindowsTransparentProxyRuntime.ListenPort, cancellationToken)
                         .ConfigureAwait(false);
                     Interlocked.Exchange(ref _channelHealthFailures, 0);
                 }
