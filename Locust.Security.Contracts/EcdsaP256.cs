@@ -13,7 +13,7 @@ public static class EcdsaP256
         return ECDsa.Create(ECCurve.NamedCurves.nistP256);
     }
 
-    public static byte[] SignHash(ECDsa key, byte[] data)
+    public static byte[] SignData(ECDsa key, byte[] data)
     {
         ArgumentNullException.ThrowIfNull(key);
         ArgumentNullException.ThrowIfNull(data);

@@ -14,7 +14,7 @@ using (var key = EcdsaP256.CreateKey())
     var publicKey = key.ExportSubjectPublicKeyInfo();
     var deviceId = DeviceIdDerivation.DeriveDeviceId(publicKey);
     var payload = DeviceSigningPayload.Build(deviceId, "us-live", SecureNonce.Create(), "1.0.0", DateTimeOffset.UtcNow);
-    var signature = EcdsaP256.SignHash(key, payload);
+    var signature = EcdsaP256.SignData(key, payload);
     Console.WriteLine($"Device id: {deviceId} ({DeviceDisplayNames.FromDeviceId(deviceId)})");
     Console.WriteLine($"Signature verifies: {EcdsaP256.Verify(publicKey, payload, signature)}");
 }

@@ -16,7 +16,7 @@ public sealed class DeviceProofTests
         var deviceId = DeviceIdDerivation.DeriveDeviceId(publicKey);
         var payload = DeviceSigningPayload.Build(deviceId, "us-live", SecureNonce.Create(), "1.2.3", IssuedAt);
 
-        var signature = EcdsaP256.SignHash(key, payload);
+        var signature = EcdsaP256.SignData(key, payload);
 
         Assert.True(EcdsaP256.Verify(publicKey, payload, signature));
         var tamperedSignature = (byte[])signature.Clone();
