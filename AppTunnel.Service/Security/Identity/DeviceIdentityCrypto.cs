@@ -11,7 +11,7 @@ public static class DeviceIdentityCrypto
     public static string DeriveDeviceId(byte[] subjectPublicKeyInfo) =>
         DeviceIdDerivation.DeriveDeviceId(subjectPublicKeyInfo);
 
-    public static byte[] SignHash(ECDsa key, byte[] data) => EcdsaP256.SignData(key, data);
+    public static byte[] SignData(ECDsa key, byte[] data) => EcdsaP256.SignData(key, data);
 
     public static bool Verify(byte[] subjectPublicKeyInfo, byte[] data, byte[] signature) =>
         EcdsaP256.Verify(subjectPublicKeyInfo, data, signature);

@@ -41,7 +41,7 @@ public sealed class EcdsaDeviceIdentityProvider : IDeviceIdentityProvider, IDisp
         try
         {
             await EnsureLoadedAsync(cancellationToken).ConfigureAwait(false);
-            return DeviceIdentityCrypto.SignHash(_key!, challenge);
+            return DeviceIdentityCrypto.SignData(_key!, challenge);
         }
         finally
         {
