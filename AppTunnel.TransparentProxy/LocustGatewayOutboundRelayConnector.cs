@@ -81,7 +81,7 @@ internal sealed class LocustGatewayOutboundRelayConnector : IOutboundRelayConnec
         if (_session.IsExpired())
             throw new InvalidOperationException("gateway_session_expired");
 
-        var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+        var socket = new Socket(SocketType.Stream, ProtocolType.Tcp);
         Stream? ownedStream = null;
         try
         {

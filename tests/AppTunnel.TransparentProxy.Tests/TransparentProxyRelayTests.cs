@@ -32,12 +32,14 @@ public sealed class TransparentProxyRelayTests : IDisposable
         Assert.Equal(new SessionTrafficSnapshot(4, 4), SessionTrafficSnapshot.Read(telemetry));
     }
 
-    [Fact]
-    public async Task GatewayRelaySendsTheSessionConnectLineAndCarriesTheStream()
+    [Theory]
+    [InlineData("127.0.0.1")]
+    [InlineData("::1")]
+    public async Task GatewayRelaySendsTheSessionConnectLineAndCarriesTheStream(string gatewayHost)
     {
-        using var gateway = Listen();
+        using var gateway = Listen(IPAddress.Parse(gatewayHost));
         var seen = RunGatewayPeerAsync(gateway);
-        var port = StartProxy(GatewayArgs(PortOf(gateway), "tok-good"));
+        var port = StartProxy(GatewayArgs(PortOf(gateway), "tok-good", gatewayHost));
 
         await ExchangeAsync("::1", port, "app.test", 443, "hello gateway");
 
@@ -113,7 +115,7 @@ public sealed class TransparentProxyRelayTests : IDisposable
         return server.ListenPort;
     }
 
-    private string[] GatewayArgs(string gatewayPort, string token)
+    private string[] GatewayArgs(string gatewayPort, string token, string gatewayHost = "127.0.0.1")
     {
         var session = Path.Combine(_directory, token + ".json");
         File.WriteAllText(session, JsonSerializer.Serialize(new
@@ -122,7 +124,7 @@ public sealed class TransparentProxyRelayTests : IDisposable
             gatewayToken = token,
             expiresAtUtc = DateTimeOffset.UtcNow.AddHours(1)
         }));
-        return ["--relay-mode", "gateway", "--gateway-host", "127.0.0.1", "--gateway-port", gatewayPort,
+        return ["--relay-mode", "gateway", "--gateway-host", gatewayHost, "--gateway-port", gatewayPort,
             "--gateway-session-file", session];
     }
 
@@ -182,9 +184,9 @@ public sealed class TransparentProxyRelayTests : IDisposable
         return request;
     }
 
-    private static TcpListener Listen()
+    private static TcpListener Listen(IPAddress? address = null)
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
+        var listener = new TcpListener(address ?? IPAddress.Loopback, 0);
         listener.Start();
         return listener;
     }
