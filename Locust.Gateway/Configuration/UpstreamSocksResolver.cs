@@ -147,7 +147,12 @@ public sealed class UpstreamSocksResolver : IUpstreamSocksResolver
 
             var map = new Dictionary<string, List<Socks5UpstreamEndpoint>>(StringComparer.OrdinalIgnoreCase);
             MergeEnvAll(map);
-            TryMergeRuntimeFile(map, _runtimePath);
+            if (!TryMergeRuntimeFile(map, _runtimePath))
+            {
+                // Unreadable or half-written runtime file: keep the current map and read it again on the next call.
+                return;
+            }
+
             if (!string.IsNullOrWhiteSpace(_legacyPath))
             {
                 TryMergeLegacyFile(map, _legacyPath);
@@ -180,8 +185,15 @@ public sealed class UpstreamSocksResolver : IUpstreamSocksResolver
             TryAddFromEnvironment(map, inner.ToUpperInvariant());
         }
 
-        TryAddFromEnvironment(map, "US");
-        TryAddFromEnvironment(map, "ES");
+        if (!map.ContainsKey("US"))
+        {
+            TryAddFromEnvironment(map, "US");
+        }
+
+        if (!map.ContainsKey("ES"))
+        {
+            TryAddFromEnvironment(map, "ES");
+        }
     }
 
     private static void TryAddFromEnvironment(Dictionary<string, List<Socks5UpstreamEndpoint>> map, string country)
@@ -240,11 +252,11 @@ public sealed class UpstreamSocksResolver : IUpstreamSocksResolver
         }
     }
 
-    private static void TryMergeRuntimeFile(Dictionary<string, List<Socks5UpstreamEndpoint>> map, string runtimePath)
+    private static bool TryMergeRuntimeFile(Dictionary<string, List<Socks5UpstreamEndpoint>> map, string runtimePath)
     {
         if (!File.Exists(runtimePath))
         {
-            return;
+            return true;
         }
 
         try
@@ -252,7 +264,7 @@ public sealed class UpstreamSocksResolver : IUpstreamSocksResolver
             using var document = JsonDocument.Parse(File.ReadAllText(runtimePath));
             if (!document.RootElement.TryGetProperty("countries", out var countries))
             {
-                return;
+                return true;
             }
 
             foreach (var property in countries.EnumerateObject())
@@ -265,15 +277,25 @@ public sealed class UpstreamSocksResolver : IUpstreamSocksResolver
 
                 foreach (var entry in property.Value.EnumerateArray())
                 {
-                    if (entry.TryGetProperty("enabled", out var en) && !en.GetBoolean())
+                    string? host, username, b64;
+                    int port;
+                    try
                     {
+                        if (entry.TryGetProperty("enabled", out var en) && !en.GetBoolean())
+                        {
+                            continue;
+                        }
+
+                        host = entry.GetProperty("host").GetString();
+                        port = entry.GetProperty("port").GetInt32();
+                        username = entry.GetProperty("username").GetString();
+                        b64 = entry.GetProperty("passwordProtectedBase64").GetString();
+                    }
+                    catch (Exception ex) when (ex is KeyNotFoundException or InvalidOperationException or FormatException)
+                    {
+                        // Entry lacks a field or has a wrong type: skip it.
                         continue;
                     }
-
-                    var host = entry.GetProperty("host").GetString();
-                    var port = entry.GetProperty("port").GetInt32();
-                    var username = entry.GetProperty("username").GetString();
-                    var b64 = entry.GetProperty("passwordProtectedBase64").GetString();
 
                     if (string.IsNullOrWhiteSpace(host) || port is < 1 or > 65535)
                     {
@@ -302,10 +324,13 @@ public sealed class UpstreamSocksResolver : IUpstreamSocksResolver
                         prepend: false);
                 }
             }
+
+            return true;
         }
         catch
         {
-            // Malformed runtime file: ignore the remaining entries.
+            // Malformed or half-written runtime file: report it unread.
+            return false;
         }
     }
 

@@ -145,6 +145,38 @@ public sealed class GatewayRelayTests : IDisposable
         Assert.Equal(1082, Assert.Single(resolver.ResolveAll("US")).Port);
     }
 
+    [Fact]
+    public void EnvironmentUpstreamOfEsIsListedOnce()
+    {
+        string[] names = ["LOCUST_GATEWAY_ES_HOST", "LOCUST_GATEWAY_ES_PORT", "LOCUST_GATEWAY_ES_USERNAME", "LOCUST_GATEWAY_ES_PASSWORD"];
+        string[] values = ["127.0.0.1", "1083", "u", "p"];
+        for (var i = 0; i < names.Length; i++) Environment.SetEnvironmentVariable(names[i], values[i]);
+        try
+        {
+            var resolver = UpstreamSocksResolver.Load(_dir, new LocustGatewayOptions { VpnUpstreamRuntimePath = "none.json", UpstreamSecretsPath = "none.json" });
+
+            Assert.Equal(1083, Assert.Single(resolver.ResolveAll("ES")).Port);
+        }
+        finally
+        {
+            foreach (var name in names) Environment.SetEnvironmentVariable(name, null);
+        }
+    }
+
+    [Fact]
+    public void UnreadableRuntimeEntriesAreSkippedAndAHalfWrittenRuntimeFileKeepsTheLoadedProfiles()
+    {
+        var runtime = Path.Combine(_dir, "vpn-upstreams.runtime.json");
+        File.WriteAllText(runtime, """{"countries":{"US":[{"host":"127.0.0.1","port":"1081"},{"host":"127.0.0.1","port":1082,"username":"u","passwordProtectedBase64":"UExBSU46cA=="}]}}""");
+        var resolver = UpstreamSocksResolver.Load(_dir, new LocustGatewayOptions { VpnUpstreamRuntimePath = runtime, UpstreamSecretsPath = "none.json" });
+        Assert.Equal(1082, Assert.Single(resolver.ResolveAll("US")).Port);
+
+        File.WriteAllText(runtime, """{"countries":{"US":[{"host":"127.0.0.1","po""");
+        File.SetLastWriteTimeUtc(runtime, DateTime.UtcNow.AddSeconds(5));
+
+        Assert.Equal(1082, Assert.Single(resolver.ResolveAll("US")).Port);
+    }
+
     public void Dispose()
     {
         _upstream.Dispose();
