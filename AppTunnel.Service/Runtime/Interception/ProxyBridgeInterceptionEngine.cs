@@ -276,6 +276,7 @@ public sealed class ProxyBridgeInterceptionEngine : ITrafficInterceptionEngine
             }
         }
 
+        _process?.Dispose();
         _process = null;
         _profilePath = null;
         _ruleCount = 0;
