@@ -557,11 +557,13 @@ public sealed class ServiceConnectionCoordinator : IServiceConnectionManager
             }
 
             await EnsureRuntimeDisconnectedAsync().ConfigureAwait(false);
+            await ReleaseActiveProxySessionAsync(null, ownedOnly: false, CancellationToken.None).ConfigureAwait(false);
             lock (_sync)
             {
                 var stateAfterCancel = _status.State;
-                if (stateAfterCancel is ConnectionState.Connecting or ConnectionState.Faulted)
+                if (stateAfterCancel is ConnectionState.Connecting or ConnectionState.Connected or ConnectionState.Faulted)
                 {
+                    StopChannelHealthMonitor_NoLock();
                     _owner = null;
                     ClearSessionClock();
                     ResetTrafficFile();
@@ -610,11 +612,18 @@ public sealed class ServiceConnectionCoordinator : IServiceConnectionManager
         catch (OperationCanceledException)
         {
             RestoreStatus(previousStatus);
+            if (previousStatus is { State: ConnectionState.Connected, SessionId: { } connectedSessionId })
+            {
+                StartChannelHealthMonitor(connectedSessionId);
+                StartLeaseHeartbeat(connectedSessionId);
+            }
+
             throw;
         }
         catch (Exception)
         {
             _logger.LogError("Real runtime Disconnect failed; SessionId={SessionId}; error details suppressed.", previousStatus.SessionId);
+            await ReleaseActiveProxySessionAsync(previousStatus.SessionId, ownedOnly: true, CancellationToken.None).ConfigureAwait(false);
             lock (_sync)
             {
                 ClearSessionClock();
@@ -991,7 +1000,6 @@ public sealed class ServiceConnectionCoordinator : IServiceConnectionManager
                                 ? ServiceErrorCode.VpnActiveDeviceLimitReached
                                 : ServiceErrorCode.SubscriptionRequired;
                         SetConnectionFault(sessionId, code);
-                        ResetIfOwned(sessionId);
                         return;
                     }
 
@@ -1006,7 +1014,6 @@ public sealed class ServiceConnectionCoordinator : IServiceConnectionManager
                         await ReleaseActiveProxySessionAsync(sessionId, ownedOnly: true, CancellationToken.None).ConfigureAwait(false);
                         await EnsureRuntimeDisconnectedAsync().ConfigureAwait(false);
                         SetConnectionFault(sessionId, ServiceErrorCode.SubscriptionRequired);
-                        ResetIfOwned(sessionId);
                         return;
                     }
                 }
@@ -1076,7 +1083,6 @@ public sealed class ServiceConnectionCoordinator : IServiceConnectionManager
                         await ReleaseActiveProxySessionAsync(sessionId, ownedOnly: true, CancellationToken.None).ConfigureAwait(false);
                         await EnsureRuntimeDisconnectedAsync().ConfigureAwait(false);
                         SetConnectionFault(sessionId, ServiceErrorCode.ChannelUnavailable);
-                        ResetIfOwned(sessionId);
                         return;
                     }
                 }

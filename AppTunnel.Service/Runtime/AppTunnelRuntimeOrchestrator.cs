@@ -406,8 +406,8 @@ public sealed class AppTunnelRuntimeOrchestrator : IAppTunnelRuntimeOrchestrator
         try
         {
             var active = _active;
-            _active = null;
             await CleanupAsync(active?.Config, active?.WfpSession, active?.ProxyBridge, cancellationToken).ConfigureAwait(false);
+            _active = null;
             _health = RuntimeHealthStatus.Stopped;
         }
         finally { _gate.Release(); }

@@ -27,6 +27,7 @@ public sealed class ConnectJobTests : IDisposable
     private readonly string _runtimeRoot;
     private readonly string _telemetryPath;
     private readonly string[] _apps;
+    private CountingSessions? _sessions;
 
     public ConnectJobTests()
     {
@@ -90,6 +91,41 @@ public sealed class ConnectJobTests : IDisposable
         var connected = await coordinator.ConnectAsync(Request(), Owner, CancellationToken.None);
         Assert.Equal(ConnectionState.Connected, connected.Status.State);
         Assert.True(_driver.IsRunning);
+    }
+
+    [Fact]
+    public async Task DisconnectDuringAConnectThatStillSucceedsEndsDisconnectedAndReleasesTheSession()
+    {
+        var coordinator = CreateCoordinator();
+        _driver.Hold = new TaskCompletionSource();
+        var connecting = coordinator.ConnectAsync(Request(), Owner, CancellationToken.None);
+        for (var wait = 0; wait < 500 && !_driver.IsRunning; wait++) await Task.Delay(10);
+
+        var disconnecting = coordinator.DisconnectAsync(new DisconnectRequest(), Owner, CancellationToken.None);
+        _driver.Hold.SetResult();
+
+        Assert.True((await connecting).Succeeded);
+        Assert.Equal(ConnectionState.Disconnected, (await disconnecting).Status.State);
+        Assert.Equal(ConnectionState.Disconnected, coordinator.GetStatus().State);
+        Assert.Equal(1, _sessions!.Released);
+        Assert.False(_proxy.IsRunning);
+    }
+
+    [Fact]
+    public async Task DisconnectThatCannotRemoveTheFiltersReleasesTheSessionAndTheNextConnectFinishesTheCleanup()
+    {
+        var coordinator = CreateCoordinator();
+        await coordinator.ConnectAsync(Request(), Owner, CancellationToken.None);
+        _wfp.FailClose = true;
+
+        var failed = await coordinator.DisconnectAsync(new DisconnectRequest(), Owner, CancellationToken.None);
+
+        Assert.Equal((ConnectionState.Faulted, ServiceErrorCode.DisconnectionFailed), (failed.Status.State, failed.Error?.Code));
+        Assert.Equal(1, _sessions!.Released);
+        _wfp.FailClose = false;
+        var reconnected = await coordinator.ConnectAsync(Request(), Owner, CancellationToken.None);
+        Assert.Equal(ConnectionState.Connected, reconnected.Status.State);
+        Assert.Single(Directory.GetDirectories(_runtimeRoot));
     }
 
     [Fact]
@@ -157,7 +193,7 @@ public sealed class ConnectJobTests : IDisposable
         File.WriteAllText(servers, """[{"id":"de-1","name":"Germany","host":"upstream.test","port":1080,"username":"user","password":"secret"}]""");
         return new ServiceConnectionCoordinator(
             Create(TrafficInterceptionEngineKind.WfpCallout),
-            new DevLocalProxySessionProvider(new JsonServerCatalog(servers)),
+            _sessions = new CountingSessions(new DevLocalProxySessionProvider(new JsonServerCatalog(servers))),
             NullLogger<ServiceConnectionCoordinator>.Instance,
             _telemetryPath);
     }
@@ -211,10 +247,14 @@ public sealed class ConnectJobTests : IDisposable
     private sealed class FakeDriver(List<string> calls) : IDriverRuntime
     {
         public bool FailStart { get; set; }
+        public TaskCompletionSource? Hold { get; set; }
         public bool IsRunning { get; private set; }
-        public Task StartAsync(CancellationToken cancellationToken) => FailStart
-            ? throw new InvalidOperationException("The AppTunnel WFP callout driver service did not start.")
-            : Record(calls, "driver.start", () => IsRunning = true);
+        public async Task StartAsync(CancellationToken cancellationToken)
+        {
+            if (FailStart) throw new InvalidOperationException("The AppTunnel WFP callout driver service did not start.");
+            await Record(calls, "driver.start", () => IsRunning = true);
+            if (Hold is not null) await Hold.Task;
+        }
         public Task ConfigureProxyAsync(int proxyProcessId, int proxyPort, CancellationToken cancellationToken)
             => Record(calls, $"driver.configure {proxyProcessId}:{proxyPort}", () => { });
         public Task StopIfOwnedAsync(CancellationToken cancellationToken) => Record(calls, "driver.stop", () => IsRunning = false);
@@ -224,6 +264,8 @@ public sealed class ConnectJobTests : IDisposable
     private sealed class FakeWfp(List<string> calls) : IWfpRuntime, IWfpRuntimeSession
     {
         private IReadOnlyList<string> _ids = [];
+
+        public bool FailClose { get; set; }
 
         public string ResolveApplicationId(string executablePath) => executablePath.ToLowerInvariant();
 
@@ -249,7 +291,21 @@ public sealed class ConnectJobTests : IDisposable
             if (_ids.Count != 0) throw new InvalidOperationException("filters remain");
         }
 
-        public void Dispose() => Record(calls, "wfp.close", () => _ids = []);
+        public void Dispose() => Record(calls, "wfp.close", () => _ids = FailClose ? throw new InvalidOperationException("close failed") : []);
+    }
+
+    private sealed class CountingSessions(IProxySessionProvider inner) : IProxySessionProvider
+    {
+        public int Released { get; private set; }
+        public Task<ProxyRuntimeSession> AcquireSessionAsync(string countryId, string? accountSessionToken = null, CancellationToken cancellationToken = default)
+            => inner.AcquireSessionAsync(countryId, accountSessionToken, cancellationToken);
+        public Task ReleaseSessionAsync(string sessionId, CancellationToken cancellationToken = default)
+        {
+            Released++;
+            return inner.ReleaseSessionAsync(sessionId, cancellationToken);
+        }
+        public Task RenewVpnLeaseAsync(string accountSessionToken, CancellationToken cancellationToken = default)
+            => inner.RenewVpnLeaseAsync(accountSessionToken, cancellationToken);
     }
 
     private sealed class FakeNetwork : INetworkConfigurationMonitor
