@@ -81,14 +81,17 @@ public sealed class RuntimeProcessTests : IDisposable
     {
         var paths = new RuntimeExecutablePaths();
         var workDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "LOCUST VPN", "proxybridge", "locust-owned");
-        await File.WriteAllTextAsync(paths.ProxyBridgeCliExecutable, "#!/bin/sh\nexec sleep 30\n");
+        var started = paths.ProxyBridgeCliExecutable + ".started";
+        await File.WriteAllTextAsync(paths.ProxyBridgeCliExecutable, "#!/bin/sh\ntouch \"$0.started\"\nexec sleep 30\n");
         File.SetUnixFileMode(paths.ProxyBridgeCliExecutable, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         var engine = new ProxyBridgeInterceptionEngine(paths, NullLogger<ProxyBridgeInterceptionEngine>.Instance);
-        using var cancel = new CancellationTokenSource(TimeSpan.FromMilliseconds(300));
+        using var cancel = new CancellationTokenSource();
         try
         {
-            await Assert.ThrowsAnyAsync<OperationCanceledException>(
-                () => engine.StartAsync(new TrafficInterceptionStartRequest(["/opt/app/app.exe"], 57892, Environment.ProcessId), cancel.Token));
+            var start = engine.StartAsync(new TrafficInterceptionStartRequest(["/opt/app/app.exe"], 57892, Environment.ProcessId), cancel.Token);
+            await WaitUntilAsync(() => File.Exists(started));
+            cancel.Cancel();
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => start);
 
             Assert.False(engine.IsRunning);
             Assert.Empty(Directory.EnumerateFiles(workDirectory, $"{ProxyBridgeInterceptionEngine.ProfileFilePrefix}*"));
@@ -97,6 +100,7 @@ public sealed class RuntimeProcessTests : IDisposable
         {
             await engine.StopAsync(CancellationToken.None);
             File.Delete(paths.ProxyBridgeCliExecutable);
+            File.Delete(started);
         }
     }
 
